@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using DicomFileAPI;
 using NovelAcquireServerDefine;
 using NovelBase;
 using NovelBase.NovelNetConnector;

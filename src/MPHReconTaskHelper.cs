@@ -118,8 +118,8 @@ namespace NovelReconManagerBus
                 // becomes "C:\\A\\B", giving
                 // "C:\\A\\B\\Config\\Algorithm\\Templates\\Recon\\MPHConfig_Template.ini".
                 string mphConfigFolder = AppDomain.CurrentDomain.BaseDirectory;
-                mphConfigFolder = mphConfigFolder.Substring(0, mphConfigFolder.LastIndexOf('\\'));
-                mphConfigFolder = mphConfigFolder.Substring(0, mphConfigFolder.LastIndexOf('\\'));
+                mphConfigFolder = mphConfigFolder.Substring(0, mphConfigFolder.LastIndexOf(Path.DirectorySeparatorChar));
+                mphConfigFolder = mphConfigFolder.Substring(0, mphConfigFolder.LastIndexOf(Path.DirectorySeparatorChar));
                 mphConfigFolder += "\\Config\\Algorithm\\Templates\\Recon\\MPHConfig_Template.ini";
 
                 // The template must point at the current config path before the factory reads it,

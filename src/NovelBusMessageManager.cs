@@ -7,13 +7,10 @@ using System.Text;
 using NovelBusInterface;
 using System.IO;
 using System.Timers;
-using Novel.NovelConfigReader;
 using NovelReconManagerBus.Core;
 using Google.Protobuf;
-using DicomHelper;
 using Novel.CommonUtil;
 using Dicom;
-using NovelMedicalPlatformConfig;
 using System.IO.Ports;
 
 namespace NovelReconManagerBus
@@ -100,6 +97,8 @@ namespace NovelReconManagerBus
             AutoRunTheWaiteTaskInMPHReconList();
             // 初始化Tomo重建队列
             AutoRunTheWaiteTaskInTomoReconList();
+            AutoCheckIsMPHReconReinit();
+            AutoCheckIsTomoReconReinit();
         }
 
         private void ReInitMPHReconAlg()
@@ -327,6 +326,12 @@ namespace NovelReconManagerBus
                 TomoReconTaskHelper.Instance.QueryReconEngineInfo(busMessage);
             }
             #endregion
+
+            ReceiveMessageDelegate boundHandler;
+            if (messageAction.TryGetValue(sMessageID, out boundHandler) && boundHandler != null)
+            {
+                boundHandler(busNode, busMessage);
+            }
         }
 
         /// <summary>

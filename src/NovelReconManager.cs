@@ -1,9 +1,7 @@
-using AlgorithmWrapperCS.Position;
-using AlgorithmWrapperCS.Recon;
 using NovelBase;
+using NovelNetConnector = NovelBase.NovelNetConnector;
 using NovelBusMessageDefine;
 using NovelBusNodeSocketCS;
-using NovelDicomInfo;
 using NovelHelper;
 using System;
 using System.Collections.Generic;
@@ -12,12 +10,10 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Controls;
 using System.Xml;
-using DicomReadWrite;
 using NovelLogManagement;
 using NovelModuleBaseNS;
 using NovelMedicalPlatformConfigNS;
 using Novel.CommonUtil.Helpers;
-using Novel.CommonUtil.MessageBox;
 
 namespace NovelReconManagerBus
 {

@@ -11,15 +11,9 @@ using NovelBase.NovelUtilityHelper;
 using NovelImageObjectNS;
 using NovelLogManagement;
 using NovelMedicalPlatformConfigNS;
-using NovelModuleBase.MpCTModule;
-using NovelPublicHelper;
 using NovelSPECTAcqDefine;
 using MPHRecon;
-using TomoReconLock;
-using NovelDicomHelperNS;
 using MPHReconModule;
-using MPHReconLogicFlow;
-using AlgorithmWrapperCS;
 using Novel3DModel;
 using Dicom;
 

@@ -2,16 +2,11 @@ using System;
 using Google.Protobuf;
 using NovelBusInterface;
 using NovelBusMessageDefine;
-using NovelDBAccess;
 using NovelLogManagement;
-using AlgorithmWrapperCS.Recon;
-using MPHReconLogicFlow;
-using AlgorithmWrapperCS;
 using Dicom;
 using NovelHelper;
 using Utils2020;
 using NovelDicomHelper;
-using SCCTProject;
 using System.Runtime.Serialization.Formatters.Binary;
 using NovelMedicalPlatformConfigNS;
 
@@ -23,7 +18,7 @@ namespace NovelReconManagerBus
     /// reply to the sender.
     /// </summary>
     [MessageType]
-    class ReconReqBusiness : INovelBusNodeNotify
+    class ReconReqBusiness : BaseBusiness, INovelBusNodeNotify
     {
         #region construction
         public ReconReqBusiness()
