@@ -9,7 +9,7 @@ namespace NovelReconManagerBus
     /// </summary>
     class Program
     {
-        static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             bool started = NovelReconManager.Singleton.StartReconServer();
             NovelReconManager.Singleton.RegistMPHReconInterface();
