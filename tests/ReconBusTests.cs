@@ -1,0 +1,196 @@
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Google.Protobuf;
+using NovelBusMessageDefine;
+using Xunit;
+
+namespace NovelReconManagerBus.Tests
+{
+    /// <summary>MPH and Tomo reconstruction driven by bus commands, as the station drives it.</summary>
+    [Collection("Server")]
+    public class ReconBusTests
+    {
+        private readonly ServerFixture server;
+
+        public ReconBusTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        private static T PrivateField<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        /// <summary>Occupies every place of a task manager until the returned event is set.</summary>
+        private static ManualResetEventSlim Occupy(CommonTaskManager manager)
+        {
+            ManualResetEventSlim release = new ManualResetEventSlim();
+            for (int i = 0; i < manager.TaskMaxRunNum; i++)
+            {
+                manager.Run(() => release.Wait(60000));
+            }
+            return release;
+        }
+
+        private ReconStatus WaitForStatus(string eventID, string reconID, string statusType)
+        {
+            return server.WaitFor(eventID, ReconStatus.Parser, s => s.ReconID == reconID && s.StatusType == statusType);
+        }
+
+        [Fact]
+        public void MPHStartGivesTheResultAndTheEngineStatuses()
+        {
+            server.Send("ReconServer_MPH_StartRecon_Command", new MPHReconParam_Proto_Ex { ReconID = "mph-1" });
+
+            ReconResult_Proto result = server.WaitFor("ReconServer_MPH_ReconResult_Event", ReconResult_Proto.Parser, r => r.ReconID == "mph-1");
+            Assert.Equal(0, result.Result);
+            WaitForStatus("ReconServer_MPH_StartRecon_Event", "mph-1", "Alg_Start");
+            WaitForStatus("ReconServer_MPH_ReconProcess_Event", "mph-1", "Alg_Progress");
+            WaitForStatus("ReconServer_MPH_Complete_Event", "mph-1", "Alg_Complete");
+        }
+
+        [Fact]
+        public void MPHStartBeyondTheLimitWaitsInTheQueueAndKeepsOneEnginePerReconID()
+        {
+            ManualResetEventSlim release = Occupy(PrivateField<MPHReconTaskManager>(MPHReconTaskHelper.Instance, "m_MPHReconTaskManager"));
+            server.Send("ReconServer_MPH_StartRecon_Command", new MPHReconParam_Proto_Ex { ReconID = "mph-queued" });
+            Thread.Sleep(6000);
+            Assert.DoesNotContain(server.Received("ReconServer_MPH_ReconResult_Event", ReconResult_Proto.Parser), r => r.ReconID == "mph-queued");
+
+            release.Set();
+            server.WaitFor("ReconServer_MPH_ReconResult_Event", ReconResult_Proto.Parser, r => r.ReconID == "mph-queued", 12000);
+            MPHRecon.IMPHRecon engine = MPHReconTaskHelper.Instance.m_ReconCoreDictionary["mph-queued"];
+
+            server.Send("ReconServer_MPH_StartRecon_Command", new MPHReconParam_Proto_Ex { ReconID = "mph-queued" });
+            Assert.True(ServerFixture.WaitUntil(() => server.Received("ReconServer_MPH_ReconResult_Event", ReconResult_Proto.Parser).Count(r => r.ReconID == "mph-queued") == 2, 12000));
+            Assert.Same(engine, MPHReconTaskHelper.Instance.m_ReconCoreDictionary["mph-queued"]);
+        }
+
+        [Theory]
+        [InlineData("ReconServer_MPH_")]
+        [InlineData("ReconServer_PH_")]
+        public void StopPauseContinueReachTheEngineOfAStartedReconIDWithTheMatchingPayloadOnly(string prefix)
+        {
+            string reconID = prefix + "ctl";
+            if (prefix == "ReconServer_MPH_")
+            {
+                server.Send(prefix + "StartRecon_Command", new MPHReconParam_Proto_Ex { ReconID = reconID });
+            }
+            else
+            {
+                server.Send(prefix + "StartRecon_Command", new TomoReconParam_Proto_Ex { ReconID = reconID, ReconType = "FBP" });
+            }
+            server.WaitFor(prefix + "ReconResult_Event", ReconResult_Proto.Parser, r => r.ReconID == reconID);
+
+            foreach (string verb in new[] { "Stop", "Pause", "Continue" })
+            {
+                string eventID = prefix + verb + "Recon_Event";
+                server.Send(prefix + verb + "Recon_Command", new ReconCommand { ReconID = "never-started", CommandPayload = "Alg_" + verb });
+                server.Send(prefix + verb + "Recon_Command", new ReconCommand { ReconID = reconID, CommandPayload = "Alg_Other" });
+                server.Send(prefix + verb + "Recon_Command", new ReconCommand { ReconID = reconID, CommandPayload = "Alg_" + verb });
+
+                WaitForStatus(eventID, reconID, "Alg_" + verb);
+                Thread.Sleep(300);
+                Assert.Single(server.Received(eventID, ReconStatus.Parser), s => s.StatusType == "Alg_" + verb && s.ReconID == reconID);
+                Assert.DoesNotContain(server.Received(eventID, ReconStatus.Parser), s => s.StatusType != "" && s.ReconID == "never-started");
+            }
+        }
+    
+        [Theory]
+        [InlineData("ReconServer_MPH_", "MPHRecon")]
+        [InlineData("ReconServer_PH_", "TomoRecon")]
+        public void AQueryTextGetsTheEngineAnswerButNoAcknowledgement(string prefix, string engineName)
+        {
+            int before = server.Received(prefix + "Query_ReconEngineInfo_Event").Count;
+            server.Send(prefix + "Query_ReconEngineInfo_Command", Encoding.ASCII.GetBytes("engine version?"));
+
+            ReconEngineInfo info = server.WaitFor(prefix + "Query_ReconEngineInfo_Event", ReconEngineInfo.Parser, i => i.QueryInfo == "engine version?");
+            Assert.Equal(engineName, info.EngineName);
+            Thread.Sleep(300);
+            Assert.Equal(before + 1, server.Received(prefix + "Query_ReconEngineInfo_Event").Count);
+        }
+
+        [Fact]
+        public void InitReconCommandsReinitialiseTheEnginesOnceNoTaskRuns()
+        {
+            System.IO.File.WriteAllText(ServerFixture.TemplatePath, "[MPHRecon]\nMPHConfigFolder = \n");
+            server.Send("ReconServer_MPH_InitRecon_Command", new msgDataServerRq { Token = "init" });
+            server.Send("ReconServer_PH_InitRecon_Command", new msgDataServerRq { Token = "init" });
+
+            Assert.True(ServerFixture.WaitUntil(() => System.IO.File.ReadAllText(ServerFixture.TemplatePath).Contains(
+                "MPHConfigFolder = " + new NovelMedicalPlatformConfigNS.NovelMPHStandardizationHelper().GetMPHConfigPath()), 35000));
+            Assert.True(ServerFixture.WaitUntil(() => !PrivateField<bool>(TomoReconTaskHelper.Instance, "m_IsTomoReconResiveReInitCommand"), 35000));
+        }
+
+        [Fact]
+        public void TomoStartRunsFBPAndOSEMUnderTheirOwnLimitsAndIgnoresOtherTypes()
+        {
+            ManualResetEventSlim release = Occupy(PrivateField<TomoReconTaskManager>(TomoReconTaskHelper.Instance, "m_TomoReconTaskManager_OSEM"));
+            server.Send("ReconServer_PH_StartRecon_Command", new TomoReconParam_Proto_Ex { ReconID = "tomo-osem", ReconType = "OSEM" });
+            server.Send("ReconServer_PH_StartRecon_Command", new TomoReconParam_Proto_Ex { ReconID = "tomo-other", ReconType = "MLEM" });
+            server.Send("ReconServer_PH_StartRecon_Command", new TomoReconParam_Proto_Ex { ReconID = "tomo-fbp", ReconType = "FBP" });
+
+            server.WaitFor("ReconServer_PH_ReconResult_Event", ReconResult_Proto.Parser, r => r.ReconID == "tomo-fbp");
+            WaitForStatus("ReconServer_PH_Complete_Event", "tomo-fbp", "Alg_Complete");
+            Thread.Sleep(6000);
+            Assert.DoesNotContain(server.Received("ReconServer_PH_ReconResult_Event", ReconResult_Proto.Parser), r => r.ReconID == "tomo-osem");
+
+            release.Set();
+            server.WaitFor("ReconServer_PH_ReconResult_Event", ReconResult_Proto.Parser, r => r.ReconID == "tomo-osem", 12000);
+            Assert.DoesNotContain(server.Received("ReconServer_PH_ReconResult_Event", ReconResult_Proto.Parser), r => r.ReconID == "tomo-other");
+        }
+
+        [Fact]
+        public void EveryCommandIsAcknowledgedWithTheTokenOfItsPayload()
+        {
+            foreach (string prefix in new[] { "ReconServer_MPH_", "ReconServer_PH_" })
+            {
+                foreach (string name in new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo" })
+                {
+                    server.Send(prefix + name + "_Command", new msgDataServerRq { Token = "ack-" + prefix + name });
+                }
+            }
+            foreach (string prefix in new[] { "ReconServer_MPH_", "ReconServer_PH_" })
+            {
+                foreach (string name in new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo" })
+                {
+                    msgDataServerRsp reply = server.WaitFor(prefix + name + "_Event", msgDataServerRsp.Parser, r => r.Token == "ack-" + prefix + name);
+                    Assert.False(reply.Status);
+                }
+            }
+        }
+
+        [Fact]
+        public void AFailureInsideAHelperIsBroadcastAsAServerError()
+        {
+            byte[] truncated = { 0x0A, 0x05, 0x41 };
+            server.Send("ReconServer_MPH_StartRecon_Command", truncated);
+            server.Send("ReconServer_PH_StopRecon_Command", truncated);
+
+            Assert.True(ServerFixture.WaitUntil(() => server.Received("ReconServer_MPH_ServerError_Event").Any(), 10000));
+            Assert.True(ServerFixture.WaitUntil(() => server.Received("ReconServer_PH_ServerError_Event").Any(), 10000));
+            Assert.Contains("InvalidProtocolBufferException", Encoding.Default.GetString(server.Received("ReconServer_MPH_ServerError_Event")[0]));
+            Assert.Contains("InvalidProtocolBufferException", Encoding.Default.GetString(server.Received("ReconServer_PH_ServerError_Event")[0]));
+        }
+
+        [Fact]
+        public void EngineStatusesMapToTheirEvents()
+        {
+            foreach (string statusType in new[] { "Alg_Error", "Alg_Step", "Alg_Log", "Alg_Unknown" })
+            {
+                MPHReconTaskHelper.Instance.OnMPHReconStatusChanged(new ReconStatus { ReconID = "map-mph", StatusType = statusType });
+                TomoReconTaskHelper.Instance.OnTomoReconStatusChanged(new ReconStatus { ReconID = "map-ph", StatusType = statusType });
+            }
+            foreach (string name in new[] { "Error", "ReconStep", "ReconLog" })
+            {
+                WaitForStatus("ReconServer_MPH_" + name + "_Event", "map-mph", "Alg_" + name.Replace("Recon", ""));
+                WaitForStatus("ReconServer_PH_" + name + "_Event", "map-ph", "Alg_" + name.Replace("Recon", ""));
+            }
+            Thread.Sleep(300);
+            Assert.DoesNotContain(server.Received("ReconServer_MPH_Error_Event", ReconStatus.Parser), s => s.StatusType == "Alg_Unknown");
+        }
+    }
+}
