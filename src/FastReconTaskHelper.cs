@@ -207,7 +207,7 @@ namespace NovelReconManagerBus
             int getSaveRangeX = (int)framePostInfo.dDimX;
             int getSaveRangeY = (int)framePostInfo.dDimY;
 
-            for (int y = 0; y < imagePixelData.Length; y++)
+            for (int y = 0; y < getSaveRangeY; y++)
             {
                 // 在图片外
                 int yValue = (int)framePostInfo.dY0 - y;
@@ -227,9 +227,8 @@ namespace NovelReconManagerBus
 
                     // 保留区域
                     int uintArrayIndex = ((int)framePostInfo.dY0 - y) * imageWidth + ((int)framePostInfo.dX0 + x);
-                    // Index 0 is excluded as well as indexes past the end, so the pixel at the
-                    // top-left corner is never copied.
-                    if (0 < uintArrayIndex && uintArrayIndex < imagePixelData.Length)
+                    // Indexes outside the image are not copied.
+                    if (0 <= uintArrayIndex && uintArrayIndex < imagePixelData.Length)
                     {
                         aftConvertData.Add(imagePixelData[uintArrayIndex]);
                     }
