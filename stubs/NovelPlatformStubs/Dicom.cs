@@ -26,7 +26,7 @@ namespace Dicom
     /// <summary>The elements of one data set: values by tag, and the items of its sequences.</summary>
     internal class DicomDataSet
     {
-        internal const uint PixelData = 0x7FE00010;
+        private const uint PixelData = 0x7FE00010;
         private static readonly string[] LongLengthVRs = { "OB", "OD", "OF", "OL", "OW", "SQ", "UC", "UN", "UR", "UT" };
 
         private readonly Dictionary<uint, byte[]> values = new Dictionary<uint, byte[]>();
@@ -133,6 +133,20 @@ namespace Dicom
             return value == null ? (ushort)0 : BitConverter.ToUInt16(value, 0);
         }
 
+        /// <summary>The pixel data as samples of T; null when the data set has none.</summary>
+        internal T[] GetPixelData<T>() where T : struct
+        {
+            byte[] pixels = GetBytes(PixelData);
+            if (pixels == null)
+            {
+                return null;
+            }
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
+            T[] samples = new T[pixels.Length / size];
+            Buffer.BlockCopy(pixels, 0, samples, 0, samples.Length * size);
+            return samples;
+        }
+
         internal List<DicomDataSet> GetSequence(uint tag)
         {
             List<DicomDataSet> items;
@@ -157,11 +171,9 @@ namespace NovelDicomHelper
             foreach (string fileName in fileNames)
             {
                 DicomDataSet dataSet = DicomDataSet.Open(fileName);
-                byte[] pixels = dataSet == null ? null : dataSet.GetBytes(DicomDataSet.PixelData);
-                if (pixels != null)
+                ushort[] samples = dataSet == null ? null : dataSet.GetPixelData<ushort>();
+                if (samples != null)
                 {
-                    ushort[] samples = new ushort[pixels.Length / 2];
-                    Buffer.BlockCopy(pixels, 0, samples, 0, samples.Length * 2);
                     data.AddRange(samples);
                 }
             }
@@ -341,15 +353,7 @@ namespace NovelImageObjectNS
 
         public T[] GetPixelData<T>() where T : struct
         {
-            byte[] pixels = dataSet.GetBytes(DicomDataSet.PixelData);
-            if (pixels == null)
-            {
-                return null;
-            }
-            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
-            T[] samples = new T[pixels.Length / size];
-            Buffer.BlockCopy(pixels, 0, samples, 0, samples.Length * size);
-            return samples;
+            return dataSet.GetPixelData<T>();
         }
 
         public T GetDICOMTagValue<T>(DicomTag tag, T defaultValue)
