@@ -146,20 +146,14 @@ namespace NovelReconManagerBus.Tests
         [Fact]
         public void EveryCommandIsAcknowledgedWithTheTokenOfItsPayload()
         {
-            foreach (string prefix in new[] { "ReconServer_MPH_", "ReconServer_PH_" })
+            foreach (string command in ServerFixture.Commands)
             {
-                foreach (string name in new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo" })
-                {
-                    server.Send(prefix + name + "_Command", new msgDataServerRq { Token = "ack-" + prefix + name });
-                }
+                server.Send(command + "_Command", new msgDataServerRq { Token = "ack-" + command });
             }
-            foreach (string prefix in new[] { "ReconServer_MPH_", "ReconServer_PH_" })
+            foreach (string command in ServerFixture.Commands)
             {
-                foreach (string name in new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo" })
-                {
-                    msgDataServerRsp reply = server.WaitFor(prefix + name + "_Event", msgDataServerRsp.Parser, r => r.Token == "ack-" + prefix + name);
-                    Assert.False(reply.Status);
-                }
+                msgDataServerRsp reply = server.WaitFor(command + "_Event", msgDataServerRsp.Parser, r => r.Token == "ack-" + command);
+                Assert.False(reply.Status);
             }
         }
 

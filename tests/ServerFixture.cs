@@ -19,6 +19,12 @@ namespace NovelReconManagerBus.Tests
     /// </summary>
     public class ServerFixture : INovelBusNodeNotify, IDisposable
     {
+        private static readonly string[] Prefixes = { "ReconServer_MPH_", "ReconServer_PH_" };
+
+        /// <summary>The twelve commands the server takes, without their _Command or _Event suffix.</summary>
+        public static readonly string[] Commands = Prefixes.SelectMany(prefix => new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo" }
+            .Select(name => prefix + name)).ToArray();
+
         public static readonly string TemplatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Config", "Algorithm", "Templates", "Recon", "MPHConfig_Template.ini");
 
         private readonly Process bus;
@@ -119,16 +125,9 @@ namespace NovelReconManagerBus.Tests
 
         public void OnRegistResult(INovelBusNode busNode, bool bSuccess, string strErrorInfo)
         {
-            List<string> events = new List<string>();
-            foreach (string prefix in new[] { "ReconServer_MPH_", "ReconServer_PH_" })
-            {
-                foreach (string name in new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo",
-                    "ReconResult", "ReconProcess", "Complete", "Error", "ReconStep", "ReconLog", "ServerError" })
-                {
-                    events.Add(prefix + name + "_Event");
-                }
-            }
-            busNode.SubscribeMessage(events);
+            IEnumerable<string> statuses = Prefixes.SelectMany(prefix => new[] { "ReconResult", "ReconProcess", "Complete", "Error", "ReconStep", "ReconLog", "ServerError" }
+                .Select(name => prefix + name));
+            busNode.SubscribeMessage(Commands.Concat(statuses).Select(name => name + "_Event").ToList());
             registered.Set();
         }
 

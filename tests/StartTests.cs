@@ -24,12 +24,9 @@ namespace NovelReconManagerBus.Tests
             Match subscription = Regex.Match(server.BusOutput, "NovelReconServer subscribed to 12: (.*)");
             Assert.True(subscription.Success, server.BusOutput);
             string[] commands = subscription.Groups[1].Value.Split(',').Select(s => s.Trim()).ToArray();
-            foreach (string prefix in new[] { "ReconServer_MPH_", "ReconServer_PH_" })
+            foreach (string command in ServerFixture.Commands)
             {
-                foreach (string name in new[] { "InitRecon", "StartRecon", "StopRecon", "PauseRecon", "ContinueRecon", "Query_ReconEngineInfo" })
-                {
-                    Assert.Contains(prefix + name + "_Command", commands);
-                }
+                Assert.Contains(command + "_Command", commands);
             }
 
             Assert.Contains("MPHConfigFolder = " + new NovelMPHStandardizationHelper().GetMPHConfigPath(), File.ReadAllLines(ServerFixture.TemplatePath));
