@@ -55,7 +55,7 @@ namespace NovelReconManagerBus
         private List<BusMessage> _TomoReconMessageList_FBP = new List<BusMessage>();
         private List<BusMessage> _TomoReconMessageList_OSEM = new List<BusMessage>();
 
-        public NovelBusMessageManager() { Init(); }
+        public NovelBusMessageManager() { Init(); AutoCheckIsMPHReconReinit(); AutoCheckIsTomoReconReinit(); }
 
         /// <summary>
         /// 初始化方法的新方法
@@ -97,8 +97,6 @@ namespace NovelReconManagerBus
             AutoRunTheWaiteTaskInMPHReconList();
             // 初始化Tomo重建队列
             AutoRunTheWaiteTaskInTomoReconList();
-            AutoCheckIsMPHReconReinit();
-            AutoCheckIsTomoReconReinit();
         }
 
         private void ReInitMPHReconAlg()

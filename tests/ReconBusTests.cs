@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Google.Protobuf;
 using NovelBusMessageDefine;
@@ -113,16 +114,33 @@ namespace NovelReconManagerBus.Tests
             Assert.Equal(before + 1, server.Received(prefix + "Query_ReconEngineInfo_Event").Count);
         }
 
-        [Fact]
-        public void InitReconCommandsReinitialiseTheEnginesOnceNoTaskRuns()
+        private static bool ReinitPending()
         {
+            return PrivateField<bool>(MPHReconTaskHelper.Instance, "m_IsMPHReconResiveReInitCommand")
+                || PrivateField<bool>(TomoReconTaskHelper.Instance, "m_IsTomoReconResiveReInitCommand");
+        }
+
+        private int MPHInitCount()
+        {
+            return Regex.Matches(server.ServerOutput, @"Get in InitMPHReconCalculate\(\)").Count;
+        }
+
+        [Fact]
+        public void InitReconCommandsReinitialiseEachEngineOnceAtTheNextTickWhenNoTaskRuns()
+        {
+            // The re-init timers tick every 30 s and may tick late on a loaded machine; a re-init
+            // that another test's InitRecon command left pending ends first.
+            Assert.True(ServerFixture.WaitUntil(() => !ReinitPending(), 65000));
             System.IO.File.WriteAllText(ServerFixture.TemplatePath, "[MPHRecon]\nMPHConfigFolder = \n");
+            int before = MPHInitCount();
             server.Send("ReconServer_MPH_InitRecon_Command", new msgDataServerRq { Token = "init" });
             server.Send("ReconServer_PH_InitRecon_Command", new msgDataServerRq { Token = "init" });
 
-            Assert.True(ServerFixture.WaitUntil(() => System.IO.File.ReadAllText(ServerFixture.TemplatePath).Contains(
-                "MPHConfigFolder = " + new NovelMedicalPlatformConfigNS.NovelMPHStandardizationHelper().GetMPHConfigPath()), 35000));
-            Assert.True(ServerFixture.WaitUntil(() => !PrivateField<bool>(TomoReconTaskHelper.Instance, "m_IsTomoReconResiveReInitCommand"), 35000));
+            Assert.True(ServerFixture.WaitUntil(() => MPHInitCount() > before && !ReinitPending(), 65000));
+            Thread.Sleep(2000);
+            Assert.Equal(before + 1, MPHInitCount());
+            Assert.Contains("MPHConfigFolder = " + new NovelMedicalPlatformConfigNS.NovelMPHStandardizationHelper().GetMPHConfigPath(),
+                System.IO.File.ReadAllLines(ServerFixture.TemplatePath));
         }
 
         [Fact]
