@@ -404,7 +404,7 @@ namespace NovelReconManagerBus
                                     {
                                         strTimeSlices = strTimeSlices + "," + item.NEachFrameTime;
                                     }
-                                    arrTxtLine[i] = "TimeSlices = " + strTimeSlices;
+                                    arrTxtLine[i] = "TimeSlices = " + strTimeSlices.TrimStart(',');
                                 }
                             }
                         }
@@ -419,7 +419,7 @@ namespace NovelReconManagerBus
                                     {
                                         strTimeSlices = strTimeSlices + "," + item.NEachFrameTime;
                                     }
-                                    arrTxtLine[i] = "TimeSlices = " + strTimeSlices;
+                                    arrTxtLine[i] = "nTimeSlice = " + _CurrentScanParam.StropCriteria.VecPlanarDynamicPhase.Count;
                                 }
                             }
                         }
@@ -453,11 +453,15 @@ namespace NovelReconManagerBus
                             string strAcquiredFolder = strSharedPath + "\\" + strReconCmUID + "\\Acquired";
                             // 转换数据
                             string imagePath = this.GetConvertAcqResData(strAcquiredFolder, strImageDateForRecon);
-                            // If conversion fails, the line keeps its old value, which may point
-                            // to a previous run's data.
+                            // If conversion fails, the line keeps its old value and the method
+                            // returns false.
                             if (!string.IsNullOrEmpty(imagePath))
                             {
                                 arrTxtLine[i] = "ProjectionFileName = " + imagePath;
+                            }
+                            else
+                            {
+                                isSucceeded = false;
                             }
                         }
                     }
@@ -629,7 +633,6 @@ namespace NovelReconManagerBus
                     return false;
                 }
 
-                // The reader is never disposed, so the config file stays open until finalization.
                 StreamReader readerFile = new StreamReader(configFilePath, System.Text.Encoding.Default);
                 string rowData;
                 while ((rowData = readerFile.ReadLine()) != null)
@@ -669,6 +672,7 @@ namespace NovelReconManagerBus
                         }
                     }
                 }
+                readerFile.Close();
             }
             catch (EndOfStreamException ex)
             {
@@ -768,7 +772,7 @@ namespace NovelReconManagerBus
                         fSum = temp;
                     }
                 }
-                // All-zero or negative input produces an empty list, not zeros.
+                // Input with no value above zero gives zeros.
                 if (0.0f < fSum)
                 {
                     float temp = fSum / 65535.0f;
@@ -780,6 +784,10 @@ namespace NovelReconManagerBus
                         UInt16 itemFlagValue = itemValue < PIX_MAX ? itemValue : PIX_MAX;
                         reconRes_ushort.Add(itemFlagValue);
                     }
+                }
+                else
+                {
+                    reconRes_ushort.AddRange(new UInt16[reconRes_Float.Count]);
                 }
             }
             catch (Exception ex)

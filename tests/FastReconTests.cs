@@ -45,7 +45,7 @@ namespace NovelReconManagerBus.Tests
             string projection = NetworkConnection.GetServerPath() + "\\4242\\Acquired\\ScanDataForRecon.dat";
             string[] ini = File.ReadAllLines("MPHRecon.ini");
             foreach (string line in new[] { "outputFolder = " + resultFolder, "ProjectionFileName = " + projection, "MotorValue_1 = 1.5,2,0,0,0,0,0,0,-3,",
-                "AcqTime_MS = 30000", "ImagesizeX = 3", "ImagesizeZ = 2", "PixelSizeX = 2.5", "PixelSizeZ = 1.25", "TimeSlices = ,1000,2000" })
+                "AcqTime_MS = 30000", "ImagesizeX = 3", "ImagesizeZ = 2", "PixelSizeX = 2.5", "PixelSizeZ = 1.25", "TimeSlices = 1000,2000", "nTimeSlice = 2" })
             {
                 Assert.Contains(line, ini);
             }
@@ -72,6 +72,11 @@ namespace NovelReconManagerBus.Tests
             Assert.Equal(2, volume.Frames.Length);
             Assert.Equal(reconShort.Take(6), volume.Frames[0]);
             Assert.Equal(reconShort.Skip(6), volume.Frames[1]);
+
+            // Projections that cannot be converted fail the parameter step.
+            Directory.CreateDirectory(Path.Combine(NetworkConnection.GetServerPath(), "4243", "Acquired"));
+            param.NCmdUID = 4243;
+            Assert.False(helper.SetFastReconParam(param, ref resultFolder, positions, "30000", "ScanDataForRecon.dat"));
         }
 
         [Fact]
@@ -93,7 +98,7 @@ namespace NovelReconManagerBus.Tests
             helper.ConvertFloatDataToUShort(new List<float> { 0f, 1f, 2f, 4f }, out scaled, 40000);
             Assert.Equal(new ushort[] { 0, 16384, 32768, 40000 }, scaled);
             helper.ConvertFloatDataToUShort(new List<float> { 0f, -1f }, out scaled, 40000);
-            Assert.Empty(scaled);
+            Assert.Equal(new ushort[] { 0, 0 }, scaled);
 
             List<ushort> paired;
             helper.ConvertByteDataToUShort(new byte[] { 1, 2, 3, 4, 5 }, out paired);
