@@ -855,14 +855,14 @@ namespace NovelReconManagerBus
                 // BlockCopy reinterprets the ushort bits as signed short so negative stored values
                 // keep their sign before rescaling.
                 ushort[] ctData = listLPHData[i].GetPixelData<ushort>();
-                // Sized at twice the pixel count, but only the first width*height entries are read
-                // below; the BlockCopy byte count equals width*height shorts.
-                short[] data = new short[width * height * 2];
-                Buffer.BlockCopy(ctData, 0, data, 0, width * height * 2);
                 if (ctData == null)
                 {
                     return false;
                 }
+                // Sized at twice the pixel count, but only the first width*height entries are read
+                // below; the BlockCopy byte count equals width*height shorts.
+                short[] data = new short[width * height * 2];
+                Buffer.BlockCopy(ctData, 0, data, 0, width * height * 2);
                 for (int j = 0; j < width * height; j++)
                 {
                     shortCTData[i * width * height + j] = data[j];
@@ -881,7 +881,8 @@ namespace NovelReconManagerBus
             }
             CTDataList = floatCTData.ToList();
 
-            return true;
+            // The volume is written as raw little-endian floats, frame after frame.
+            return FastReconTaskHelper.Instance.SaveScanDataForRecon(strFilePath, floatCTData);
         }
 
         /// <summary>

@@ -137,9 +137,12 @@ namespace NovelReconManagerBus.Tests
 
             List<float> volume;
             Dictionary<string, string> info = new Dictionary<string, string> { { "Stale", "1" } };
-            Assert.NotNull(helper.ConvertCTDcmToRawData(out volume, ref info));
+            string raw = helper.ConvertCTDcmToRawData(out volume, ref info);
 
             Assert.Equal(expectedSliceOrder.SelectMany(n => Enumerable.Repeat(2f * (1000 + n) - 1024, 4)), volume);
+            List<float> written;
+            FastReconTaskHelper.Instance.LoadDataFromReconRes(raw, out written);
+            Assert.Equal(volume, written);
             Assert.Equal(new Dictionary<string, string>
             {
                 { "Width", "2" }, { "Height", "2" }, { "FrameCount", "3" },
