@@ -50,8 +50,7 @@ namespace NovelReconManagerBus
         private string m_errorMsgDef = "Recon_Server_Error";
 
         /// <summary>
-        /// One static lock shared by singleton creation, every doRecon run, engine info queries and
-        /// the stop, pause and continue commands.
+        /// One static lock shared by singleton creation, every doRecon run and engine info queries.
         /// </summary>
         private static readonly object lockObj = new object();
 
@@ -249,16 +248,19 @@ namespace NovelReconManagerBus
                 if (_mPHReconParam_Proto_Ex != null)
                 {
                     // The engine is reused if the reconstruction ID has been seen before. Entries
-                    // are never removed, so the dictionary grows with each new ID. It is also
-                    // accessed outside lockObj here.
-                    if (m_ReconCoreDictionary.ContainsKey(_mPHReconParam_Proto_Ex.ReconID))
+                    // are never removed, so the dictionary grows with each new ID. The dictionary
+                    // is its own lock, so a command never waits for a running doRecon.
+                    lock (m_ReconCoreDictionary)
                     {
-                        _reconCore = m_ReconCoreDictionary[_mPHReconParam_Proto_Ex.ReconID];
-                    }
-                    else
-                    {
-                        _reconCore = MPHRecon.MPHReconFactory.getMPHReconInstance();
-                        m_ReconCoreDictionary.Add(_mPHReconParam_Proto_Ex.ReconID, _reconCore);
+                        if (m_ReconCoreDictionary.ContainsKey(_mPHReconParam_Proto_Ex.ReconID))
+                        {
+                            _reconCore = m_ReconCoreDictionary[_mPHReconParam_Proto_Ex.ReconID];
+                        }
+                        else
+                        {
+                            _reconCore = MPHRecon.MPHReconFactory.getMPHReconInstance();
+                            m_ReconCoreDictionary.Add(_mPHReconParam_Proto_Ex.ReconID, _reconCore);
+                        }
                     }
                     // Queued through the task manager, which limits how many run at once. The lock
                     // inside still means only one doRecon from this class executes at any moment.
@@ -331,7 +333,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                lock (lockObj)
+                lock (m_ReconCoreDictionary)
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
@@ -356,7 +358,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                lock (lockObj)
+                lock (m_ReconCoreDictionary)
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
@@ -379,7 +381,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                lock (lockObj)
+                lock (m_ReconCoreDictionary)
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 

@@ -8,7 +8,8 @@ namespace NovelReconManagerBus
 {
     /// <summary>
     /// Singleton front for the Tomo engine. FBP and OSEM jobs have separate task managers, but all
-    /// engines, results and status events go through one shared lock and dictionary.
+    /// engines, results and status events go through one shared dictionary, and every doRecon
+    /// through one shared lock; the dictionary is its own lock.
     /// </summary>
     public class TomoReconTaskHelper
     {
@@ -198,14 +199,17 @@ namespace NovelReconManagerBus
                 TomoReconParam_Proto_Ex _tomoReconParam_Proto_Ex = TomoReconParam_Proto_Ex.Parser.ParseFrom(busMessage.pData);
                 if (_tomoReconParam_Proto_Ex != null)
                 {
-                    if (m_ReconCoreDictionary.ContainsKey(_tomoReconParam_Proto_Ex.ReconID))
+                    lock (m_ReconCoreDictionary)
                     {
-                        _reconCore = m_ReconCoreDictionary[_tomoReconParam_Proto_Ex.ReconID];
-                    }
-                    else
-                    {
-                        _reconCore = TomoRecon.TomoReconFactory.getTomoReconInstance();
-                        m_ReconCoreDictionary.Add(_tomoReconParam_Proto_Ex.ReconID, _reconCore);
+                        if (m_ReconCoreDictionary.ContainsKey(_tomoReconParam_Proto_Ex.ReconID))
+                        {
+                            _reconCore = m_ReconCoreDictionary[_tomoReconParam_Proto_Ex.ReconID];
+                        }
+                        else
+                        {
+                            _reconCore = TomoRecon.TomoReconFactory.getTomoReconInstance();
+                            m_ReconCoreDictionary.Add(_tomoReconParam_Proto_Ex.ReconID, _reconCore);
+                        }
                     }
 
                     if (TOMO_TYPE_FBP == _tomoReconParam_Proto_Ex.ReconType)
@@ -295,7 +299,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                lock (lockObj)
+                lock (m_ReconCoreDictionary)
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
@@ -319,7 +323,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                lock (lockObj)
+                lock (m_ReconCoreDictionary)
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
@@ -341,7 +345,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                lock (lockObj)
+                lock (m_ReconCoreDictionary)
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 

@@ -76,14 +76,8 @@ namespace NovelReconManagerBus.Tests
         public void StopPauseContinueReachTheEngineOfAStartedReconIDWithTheMatchingPayloadOnly(string prefix)
         {
             string reconID = prefix + "ctl";
-            if (prefix == "ReconServer_MPH_")
-            {
-                server.Send(prefix + "StartRecon_Command", new MPHReconParam_Proto_Ex { ReconID = reconID });
-            }
-            else
-            {
-                server.Send(prefix + "StartRecon_Command", new TomoReconParam_Proto_Ex { ReconID = reconID, ReconType = "FBP" });
-            }
+            IMessage startParam = prefix == "ReconServer_MPH_" ? (IMessage)new MPHReconParam_Proto_Ex { ReconID = reconID } : new TomoReconParam_Proto_Ex { ReconID = reconID, ReconType = "FBP" };
+            server.Send(prefix + "StartRecon_Command", startParam);
             server.WaitFor(prefix + "ReconResult_Event", ReconResult_Proto.Parser, r => r.ReconID == reconID);
 
             foreach (string verb in new[] { "Stop", "Pause", "Continue" })
@@ -97,6 +91,34 @@ namespace NovelReconManagerBus.Tests
                 Thread.Sleep(300);
                 Assert.Single(server.Received(eventID, ReconStatus.Parser), s => s.StatusType == "Alg_" + verb && s.ReconID == reconID);
                 Assert.DoesNotContain(server.Received(eventID, ReconStatus.Parser), s => s.StatusType != "" && s.ReconID == "never-started");
+            }
+
+            // A stop reaches the engine while its doRecon runs: the run is held in its Alg_Start report.
+            MPHRecon.ReconStatusCallback relay = prefix == "ReconServer_MPH_" ? (MPHRecon.ReconStatusCallback)MPHReconTaskHelper.Instance.OnMPHReconStatusChanged : TomoReconTaskHelper.Instance.OnTomoReconStatusChanged;
+            System.Action<MPHRecon.ReconStatusCallback> register = prefix == "ReconServer_MPH_"
+                ? (System.Action<MPHRecon.ReconStatusCallback>)MPHReconTaskHelper.Instance.m_ReconCoreDictionary[reconID].registMessageCallback
+                : TomoReconTaskHelper.Instance.m_ReconCoreDictionary[reconID].registMessageCallback;
+            ManualResetEventSlim running = new ManualResetEventSlim(), release = new ManualResetEventSlim();
+            register(status =>
+            {
+                if (status.StatusType == "Alg_Start")
+                {
+                    running.Set();
+                    release.Wait(30000);
+                }
+                relay(status);
+            });
+            try
+            {
+                server.Send(prefix + "StartRecon_Command", startParam);
+                Assert.True(running.Wait(10000));
+                server.Send(prefix + "StopRecon_Command", new ReconCommand { ReconID = reconID, CommandPayload = "Alg_Stop" });
+                Assert.True(ServerFixture.WaitUntil(() => server.Received(prefix + "StopRecon_Event", ReconStatus.Parser).Count(s => s.StatusType == "Alg_Stop" && s.ReconID == reconID) == 2, 10000));
+            }
+            finally
+            {
+                release.Set();
+                register(relay);
             }
         }
     
