@@ -133,18 +133,22 @@ namespace NovelReconManagerBus
         /// </summary>
         private void CheckIsMPHReconCanStartTask(object source, System.Timers.ElapsedEventArgs e)
         {
-            if (0 < _MPHReconMessageList.Count)
+            // The list is its own lock: the bus thread adds to it, and ticks may overlap.
+            lock (_MPHReconMessageList)
             {
-                // A queued task starts only when the engine is below its task limit and no
-                // re-initialisation is flagged.
-                if (MPHReconTaskHelper.Instance.CheckIsAppendMaxCount() == false && m_bIsReInitMPHReconAlg == false)
+                if (0 < _MPHReconMessageList.Count)
                 {
-                    // The head is removed only after the start call returns. If
-                    // StartMPHReconCalculate throws, the same request stays first and is retried
-                    // on the next tick.
-                    MPHReconTaskHelper.Instance.StartMPHReconCalculate(_MPHReconMessageList[0]);
-                    //删除已经执行的任务
-                    _MPHReconMessageList.RemoveAt(0);
+                    // A queued task starts only when the engine is below its task limit and no
+                    // re-initialisation is flagged.
+                    if (MPHReconTaskHelper.Instance.CheckIsAppendMaxCount() == false && m_bIsReInitMPHReconAlg == false)
+                    {
+                        // The head is removed only after the start call returns. If
+                        // StartMPHReconCalculate throws, the same request stays first and is retried
+                        // on the next tick.
+                        MPHReconTaskHelper.Instance.StartMPHReconCalculate(_MPHReconMessageList[0]);
+                        //删除已经执行的任务
+                        _MPHReconMessageList.RemoveAt(0);
+                    }
                 }
             }
         }
@@ -179,25 +183,31 @@ namespace NovelReconManagerBus
         private void CheckIsTomoTeconCanStartTask(object source, System.Timers.ElapsedEventArgs e)
         {
             // Each queue gets at most one dispatch per tick, in arrival order.
-            if (0 < _TomoReconMessageList_FBP.Count)
+            lock (_TomoReconMessageList_FBP)
             {
-                if (TomoReconTaskHelper.Instance.CheckIsAppendMaxCount(TomoReconType.Tomo_FBP) == false && m_bIsReInitTomoReconAlg == false)
+                if (0 < _TomoReconMessageList_FBP.Count)
                 {
-                    // Removal follows the start call, so a throwing start leaves the request at
-                    // the head for the next tick.
-                    TomoReconTaskHelper.Instance.StartTomoReconCalculate(_TomoReconMessageList_FBP[0]);
-                    //删除已经执行的任务
-                    _TomoReconMessageList_FBP.RemoveAt(0);
+                    if (TomoReconTaskHelper.Instance.CheckIsAppendMaxCount(TomoReconType.Tomo_FBP) == false && m_bIsReInitTomoReconAlg == false)
+                    {
+                        // Removal follows the start call, so a throwing start leaves the request at
+                        // the head for the next tick.
+                        TomoReconTaskHelper.Instance.StartTomoReconCalculate(_TomoReconMessageList_FBP[0]);
+                        //删除已经执行的任务
+                        _TomoReconMessageList_FBP.RemoveAt(0);
+                    }
                 }
             }
 
-            if (0 < _TomoReconMessageList_OSEM.Count)
+            lock (_TomoReconMessageList_OSEM)
             {
-                if (TomoReconTaskHelper.Instance.CheckIsAppendMaxCount(TomoReconType.Tomo_OSEM) == false && m_bIsReInitTomoReconAlg == false)
+                if (0 < _TomoReconMessageList_OSEM.Count)
                 {
-                    TomoReconTaskHelper.Instance.StartTomoReconCalculate(_TomoReconMessageList_OSEM[0]);
-                    //删除已经执行的任务
-                    _TomoReconMessageList_OSEM.RemoveAt(0);
+                    if (TomoReconTaskHelper.Instance.CheckIsAppendMaxCount(TomoReconType.Tomo_OSEM) == false && m_bIsReInitTomoReconAlg == false)
+                    {
+                        TomoReconTaskHelper.Instance.StartTomoReconCalculate(_TomoReconMessageList_OSEM[0]);
+                        //删除已经执行的任务
+                        _TomoReconMessageList_OSEM.RemoveAt(0);
+                    }
                 }
             }
         }
@@ -232,7 +242,10 @@ namespace NovelReconManagerBus
                 {
                     // The whole message is queued, so the timer later passes the same BusMessage
                     // to StartMPHReconCalculate.
-                    _MPHReconMessageList.Add(busMessage);
+                    lock (_MPHReconMessageList)
+                    {
+                        _MPHReconMessageList.Add(busMessage);
+                    }
                 }
                 else
                 {
@@ -284,7 +297,10 @@ namespace NovelReconManagerBus
                         {
                             // The unparsed message is queued, and StartTomoReconCalculate receives
                             // the original BusMessage in both paths.
-                            _TomoReconMessageList_FBP.Add(busMessage);
+                            lock (_TomoReconMessageList_FBP)
+                            {
+                                _TomoReconMessageList_FBP.Add(busMessage);
+                            }
                         }
                         else
                         {
@@ -295,7 +311,10 @@ namespace NovelReconManagerBus
                     {
                         if (TomoReconTaskHelper.Instance.CheckIsAppendMaxCount(TomoReconType.Tomo_OSEM) == true)
                         {
-                            _TomoReconMessageList_OSEM.Add(busMessage);
+                            lock (_TomoReconMessageList_OSEM)
+                            {
+                                _TomoReconMessageList_OSEM.Add(busMessage);
+                            }
                         }
                         else
                         {
