@@ -353,8 +353,8 @@ namespace NovelReconManagerBus
 
         /// <summary>
         /// Rewrites known "key = value" lines of an existing ini file in place. Lines without a
-        /// matching branch are kept verbatim. The result is false only when a parameter section is
-        /// null.
+        /// matching branch are kept verbatim. The result is false when a parameter section is null
+        /// or reading or writing the file throws.
         /// </summary>
         private bool SetConfigParamToCfgFile(string configFilePath, NovelReconParmInfo _InputReconParm, 
             string reconOutPutPath, string convertResFile)
@@ -381,10 +381,9 @@ namespace NovelReconManagerBus
                     {
                         if (!string.IsNullOrEmpty(lines[i]))
                         {
-                            // Matching is by prefix and the first matching branch wins. For
-                            // example, a "ScatterFilename" line also starts with "Scatter", so it
-                            // is handled by the Scatter branch. Reordering these branches changes
-                            // which key gets written.
+                            // Matching is by prefix and the first matching branch wins, so a
+                            // "ScatterFilename" line, which also starts with "Scatter", is kept out
+                            // of the Scatter branch.
                             if (lines[i].StartsWith("ReconType"))
                             {
                                 // A ReconType value not listed below leaves the existing line
@@ -422,163 +421,163 @@ namespace NovelReconManagerBus
                                     lines[i] = "ReconType = " + "GATED_AC";
                                 }
                             }
-                            else if (lines[i].StartsWith("NumberOfIteration") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NNumberOfIteration.ToString()))
+                            else if (lines[i].StartsWith("NumberOfIteration") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NNumberOfIteration.ToString()))
                             {
                                 lines[i] = "NumberOfIteration = " + _InputReconParm.ConfigInfo.NNumberOfIteration.ToString();
                             }
-                            else if (lines[i].StartsWith("NumberOfSubset") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NNumberOfSubset.ToString()))
+                            else if (lines[i].StartsWith("NumberOfSubset") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NNumberOfSubset.ToString()))
                             {
                                 lines[i] = "NumberOfSubset = " + _InputReconParm.ConfigInfo.NNumberOfSubset.ToString();
                             }
-                            else if (lines[i].StartsWith("IsFilter") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.BIsFilter.ToString()))
+                            else if (lines[i].StartsWith("IsFilter") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.BIsFilter.ToString()))
                             {
                                 lines[i] = "IsFilter = " + _InputReconParm.ConfigInfo.BIsFilter.ToString();
                             }
-                            else if (lines[i].StartsWith("FilterOrder") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NFilterOrder.ToString()))
+                            else if (lines[i].StartsWith("FilterOrder") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NFilterOrder.ToString()))
                             {
                                 lines[i] = "FilterOrder = " + _InputReconParm.ConfigInfo.NFilterOrder.ToString();
                             }
-                            else if (lines[i].StartsWith("FilterCutOffFrequency") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.FFilterCutOffFrequency.ToString("r")))
+                            else if (lines[i].StartsWith("FilterCutOffFrequency") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.FFilterCutOffFrequency.ToString("r")))
                             {
                                 // "r" is the round-trip format, so the written float parses back
                                 // to the same value.
                                 lines[i] = "FilterCutOffFrequency = " + _InputReconParm.ConfigInfo.FFilterCutOffFrequency.ToString("r");
                             }
-                            else if (lines[i].StartsWith("OMP_NUM_THREADS") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NOMPNUMTHREADS.ToString()))
+                            else if (lines[i].StartsWith("OMP_NUM_THREADS") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.NOMPNUMTHREADS.ToString()))
                             {
                                 lines[i] = "OMP_NUM_THREADS = " + _InputReconParm.ConfigInfo.NOMPNUMTHREADS.ToString();
                             }
-                            else if (lines[i].StartsWith("nView") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NView.ToString()))
+                            else if (lines[i].StartsWith("nView") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NView.ToString()))
                             {
                                 lines[i] = "nView = " + _InputReconParm.AcqInfo.NView.ToString();
                             }
-                            else if (lines[i].StartsWith("AcqTime_MS") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NAcqTimeMS.ToString()))
+                            else if (lines[i].StartsWith("AcqTime_MS") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NAcqTimeMS.ToString()))
                             {
                                 lines[i] = "AcqTime_MS = " + _InputReconParm.AcqInfo.NAcqTimeMS.ToString();
                             }
-                            else if (lines[i].StartsWith("nTimeSlice") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NTimeSlices.ToString()))
+                            else if (lines[i].StartsWith("nTimeSlice") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NTimeSlices.ToString()))
                             {
                                 lines[i] = "nTimeSlice = " + _InputReconParm.AcqInfo.NTimeSlices.ToString();
                             }
-                            else if (lines[i].StartsWith("nTimeSlice") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NTimeSlices.ToString()))
+                            else if (lines[i].StartsWith("nTimeSlice") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NTimeSlices.ToString()))
                             {
                                 lines[i] = "nTimeSlice = " + _InputReconParm.AcqInfo.NTimeSlices.ToString();
                             }
-                            else if (lines[i].StartsWith("TimeSlices") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NTimeSliceNum.ToString()))
+                            else if (lines[i].StartsWith("TimeSlices") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NTimeSliceNum.ToString()))
                             {
                                 lines[i] = "TimeSlices = " + _InputReconParm.AcqInfo.NTimeSliceNum.ToString();
                             }
-                            else if (lines[i].StartsWith("ImagesizeX") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NImagesizeX.ToString()))
+                            else if (lines[i].StartsWith("ImagesizeX") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NImagesizeX.ToString()))
                             {
                                 lines[i] = "ImagesizeX = " + _InputReconParm.AcqInfo.NImagesizeX.ToString();
                             }
-                            else if (lines[i].StartsWith("ImagesizeZ") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NImagesizeZ.ToString()))
+                            else if (lines[i].StartsWith("ImagesizeZ") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NImagesizeZ.ToString()))
                             {
                                 lines[i] = "ImagesizeZ = " + _InputReconParm.AcqInfo.NImagesizeZ.ToString();
                             }
-                            else if (lines[i].StartsWith("PixelSizeX") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.DPixelSizeX.ToString()))
+                            else if (lines[i].StartsWith("PixelSizeX") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.DPixelSizeX.ToString()))
                             {
                                 lines[i] = "PixelSizeX = " + _InputReconParm.AcqInfo.DPixelSizeX.ToString("r");
                             }
-                            else if (lines[i].StartsWith("PixelSizeZ") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.DPixelSizeZ.ToString("r")))
+                            else if (lines[i].StartsWith("PixelSizeZ") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.DPixelSizeZ.ToString("r")))
                             {
                                 lines[i] = "PixelSizeZ = " + _InputReconParm.AcqInfo.DPixelSizeZ.ToString("r");
                             }
-                            else if (lines[i].StartsWith("InputPrjOffset") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.NInputPrjOffset.ToString()))
+                            else if (lines[i].StartsWith("InputPrjOffset") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.NInputPrjOffset.ToString()))
                             {
                                 lines[i] = "InputPrjOffset = " + _InputReconParm.AcqInfo.NInputPrjOffset.ToString();
                             }
-                            else if (lines[i].StartsWith("ProjectionFileName") && string.IsNullOrEmpty(_InputReconParm.AcqInfo.SProjectionFileName.ToString()))
+                            else if (lines[i].StartsWith("ProjectionFileName") && !string.IsNullOrEmpty(_InputReconParm.AcqInfo.SProjectionFileName.ToString()))
                             {
                                 // The value written is the converted projection file passed in,
                                 // not SProjectionFileName.
                                 lines[i] = "ProjectionFileName = " + convertResFile;
                             }
-                            else if (lines[i].StartsWith("Scatter") && string.IsNullOrEmpty(_InputReconParm.ScaInfo.BIsScatter.ToString()))
+                            else if (lines[i].StartsWith("Scatter") && !lines[i].StartsWith("ScatterFilename") && !string.IsNullOrEmpty(_InputReconParm.ScaInfo.BIsScatter.ToString()))
                             {
                                 lines[i] = "Scatter = " + _InputReconParm.ScaInfo.BIsScatter.ToString();
                             }
-                            else if (lines[i].StartsWith("ScatterFilename") && string.IsNullOrEmpty(_InputReconParm.ScaInfo.SScatterFilename.ToString()))
+                            else if (lines[i].StartsWith("ScatterFilename") && !string.IsNullOrEmpty(_InputReconParm.ScaInfo.SScatterFilename.ToString()))
                             {
                                 lines[i] = "ScatterFilename = " + _InputReconParm.ScaInfo.SScatterFilename;
                             }
-                            else if (lines[i].StartsWith("HeartPosition") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.SHeartPosition.ToString()))
+                            else if (lines[i].StartsWith("HeartPosition") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.SHeartPosition.ToString()))
                             {
                                 lines[i] = "HeartPosition = " + _InputReconParm.PatientInfo.SHeartPosition;
                             }
-                            else if (lines[i].StartsWith("Posture") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.SPosture.ToString()))
+                            else if (lines[i].StartsWith("Posture") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.SPosture.ToString()))
                             {
                                 lines[i] = "Posture = " + _InputReconParm.PatientInfo.SPosture;
                             }
-                            else if (lines[i].StartsWith("Orientation") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.SOrientation.ToString()))
+                            else if (lines[i].StartsWith("Orientation") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.SOrientation.ToString()))
                             {
                                 lines[i] = "Orientation = " + _InputReconParm.PatientInfo.SOrientation;
                             }
-                            else if (lines[i].StartsWith("Gender") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.SGender.ToString()))
+                            else if (lines[i].StartsWith("Gender") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.SGender.ToString()))
                             {
                                 lines[i] = "Gender = " + _InputReconParm.PatientInfo.SGender;
                             }
-                            else if (lines[i].StartsWith("Age") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.NAge.ToString()))
+                            else if (lines[i].StartsWith("Age") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.NAge.ToString()))
                             {
                                 lines[i] = "Age = " + _InputReconParm.PatientInfo.NAge.ToString();
                             }
-                            else if (lines[i].StartsWith("Weight") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.Weight.ToString()))
+                            else if (lines[i].StartsWith("Weight") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.Weight.ToString()))
                             {
                                 lines[i] = "Weight = " + _InputReconParm.PatientInfo.Weight.ToString();
                             }
-                            else if (lines[i].StartsWith("Height") && string.IsNullOrEmpty(_InputReconParm.PatientInfo.Height.ToString()))
+                            else if (lines[i].StartsWith("Height") && !string.IsNullOrEmpty(_InputReconParm.PatientInfo.Height.ToString()))
                             {
                                 lines[i] = "Height = " + _InputReconParm.PatientInfo.Height.ToString();
                             }
-                            else if (lines[i].StartsWith("muMapFilename") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.SmuMapFilename))
+                            else if (lines[i].StartsWith("muMapFilename") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.SmuMapFilename))
                             {
                                 lines[i] = "muMapFilename = " + _InputReconParm.AtteInfo.SmuMapFilename;
                             }
-                            else if (lines[i].StartsWith("muMapFileOffset") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapFileOffset.ToString()))
+                            else if (lines[i].StartsWith("muMapFileOffset") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapFileOffset.ToString()))
                             {
                                 lines[i] = "muMapFileOffset = " + _InputReconParm.AtteInfo.NmuMapFileOffset.ToString();
                             }
-                            else if (lines[i].StartsWith("muMapSizeX") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapSizeX.ToString()))
+                            else if (lines[i].StartsWith("muMapSizeX") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapSizeX.ToString()))
                             {
                                 lines[i] = "muMapSizeX = " + _InputReconParm.AtteInfo.NmuMapSizeX;
                             }
-                            else if (lines[i].StartsWith("muMapSizeY") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapSizeY.ToString()))
+                            else if (lines[i].StartsWith("muMapSizeY") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapSizeY.ToString()))
                             {
                                 lines[i] = "muMapSizeY = " + _InputReconParm.AtteInfo.NmuMapSizeY;
                             }
-                            else if (lines[i].StartsWith("muMapSizeZ") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapSizeZ.ToString()))
+                            else if (lines[i].StartsWith("muMapSizeZ") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.NmuMapSizeZ.ToString()))
                             {
                                 lines[i] = "muMapSizeZ = " + _InputReconParm.AtteInfo.NmuMapSizeZ;
                             }
-                            else if (lines[i].StartsWith("muMapVoxelSizeX") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapVoxelSizeX.ToString("r")))
+                            else if (lines[i].StartsWith("muMapVoxelSizeX") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapVoxelSizeX.ToString("r")))
                             {
                                 lines[i] = "muMapVoxelSizeX = " + _InputReconParm.AtteInfo.FmuMapVoxelSizeX;
                             }
-                            else if (lines[i].StartsWith("muMapVoxelSizeY") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapVoxelSizeY.ToString("r")))
+                            else if (lines[i].StartsWith("muMapVoxelSizeY") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapVoxelSizeY.ToString("r")))
                             {
                                 lines[i] = "muMapVoxelSizeY = " + _InputReconParm.AtteInfo.FmuMapVoxelSizeY;
                             }
-                            else if (lines[i].StartsWith("muMapVoxelSizeZ") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapVoxelSizeZ.ToString("r")))
+                            else if (lines[i].StartsWith("muMapVoxelSizeZ") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapVoxelSizeZ.ToString("r")))
                             {
                                 lines[i] = "muMapVoxelSizeZ = " + _InputReconParm.AtteInfo.FmuMapVoxelSizeZ;
                             }
-                            else if (lines[i].StartsWith("muMapOffsetX") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapOffsetX.ToString("r")))
+                            else if (lines[i].StartsWith("muMapOffsetX") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapOffsetX.ToString("r")))
                             {
                                 lines[i] = "muMapOffsetX = " + _InputReconParm.AtteInfo.FmuMapOffsetX;
                             }
-                            else if (lines[i].StartsWith("muMapOffsetY") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapOffsetY.ToString("r")))
+                            else if (lines[i].StartsWith("muMapOffsetY") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapOffsetY.ToString("r")))
                             {
                                 lines[i] = "muMapOffsetY = " + _InputReconParm.AtteInfo.FmuMapOffsetY;
                             }
-                            else if (lines[i].StartsWith("muMapOffsetZ") && string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapOffsetZ.ToString("r")))
+                            else if (lines[i].StartsWith("muMapOffsetZ") && !string.IsNullOrEmpty(_InputReconParm.AtteInfo.FmuMapOffsetZ.ToString("r")))
                             {
                                 lines[i] = "muMapOffsetZ = " + _InputReconParm.AtteInfo.FmuMapOffsetZ;
                             }
-                            else if (lines[i].StartsWith("outputFolder") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.SOutputFolder))
+                            else if (lines[i].StartsWith("outputFolder") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.SOutputFolder))
                             {
                                 lines[i] = "outputFolder = " + _InputReconParm.ConfigInfo.SOutputFolder;
                             }
-                            else if (lines[i].StartsWith("outputOffset") && string.IsNullOrEmpty(_InputReconParm.ConfigInfo.SOutputOffset.ToString()))
+                            else if (lines[i].StartsWith("outputOffset") && !string.IsNullOrEmpty(_InputReconParm.ConfigInfo.SOutputOffset.ToString()))
                             {
                                 lines[i] = "outputOffset = " + _InputReconParm.ConfigInfo.SOutputOffset.ToString();
                             }
@@ -595,7 +594,7 @@ namespace NovelReconManagerBus
             }
             catch (System.Exception ex)
             {
-                // Exceptions are only logged, and bRes stays true.
+                bRes = false;
                 Console.WriteLine("Error: SetConfigParamToCfgFile catch ex: " + ex.ToString());
             }
 
