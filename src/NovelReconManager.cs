@@ -94,9 +94,8 @@ namespace NovelReconManagerBus
         {
             bool bRslt = true;
 
-            // Only a failed InitBusSocket makes the result false. Any exception, including a
-            // missing ini file, is logged, skips the remaining steps, and the method still returns
-            // true.
+            // A failed InitBusSocket makes the result false. Any exception, including a missing
+            // ini file, is logged, skips the remaining steps, and makes the result false too.
             try
             {
                 // This is resolved from BaseDirectory, while the platform XML below is resolved
@@ -138,12 +137,12 @@ namespace NovelReconManagerBus
                 string userName = NovelMedicalPlatformConfig.Instance().GetConfigValue("SystemConfig\\ShareDirection\\LoginUser");
                 string userPwd = NovelMedicalPlatformConfig.Instance().GetConfigValue("SystemConfig\\ShareDirection\\LoginPassword");
 
-                // The share is connected last, so a failure here is only logged and cannot undo
-                // the socket setup.
+                // The share is connected last, so a failure here cannot undo the socket setup.
                 NovelNetConnector.NetworkConnection.Connect(strServerPath, strLocalPath, userName, userPwd);
             }
             catch (Exception ex)
             {
+                bRslt = false;
                 NovelLog.WriteLog(Log4NetLevel.Error, "NovelReconServer", "InitConfig", "InitConfig catch ex, error: {0}", ex.Message);
             }
             return bRslt;
@@ -186,13 +185,13 @@ namespace NovelReconManagerBus
             {
                 try
                 {
-                    // An exception here is swallowed so that one failing type does not stop the
+                    // An exception here is logged so that one failing type does not stop the
                     // rest; the method still returns true.
                     Activator.CreateInstance(item); //创建每一个类的实例
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    NovelLog.WriteLog(Log4NetLevel.Error, "NovelReconServer", "AutoRegister", "Create {0} failed, error: {1}", item.FullName, ex.ToString());
                 }
             }
 
@@ -319,6 +318,7 @@ namespace NovelReconManagerBus
                         }
                     }
                 }
+                bRslt = true;
             }
             catch (Exception ex)
             {
@@ -382,7 +382,7 @@ namespace NovelReconManagerBus
             bool nRet = true;
             try
             {
-                MPHReconTaskHelper.Instance.UnInitializeMPHReconCalculate();
+                TomoReconTaskHelper.Instance.UnInitializeTomoReconCalculate();
             }
             catch (Exception)
             {
