@@ -414,11 +414,6 @@ namespace NovelReconManagerBus
                             {
                                 if (0 < _CurrentScanParam.StropCriteria.VecPlanarDynamicPhase.Count)
                                 {
-                                    string strTimeSlices = "";
-                                    foreach (var item in _CurrentScanParam.StropCriteria.VecPlanarDynamicPhase)
-                                    {
-                                        strTimeSlices = strTimeSlices + "," + item.NEachFrameTime;
-                                    }
                                     arrTxtLine[i] = "nTimeSlice = " + _CurrentScanParam.StropCriteria.VecPlanarDynamicPhase.Count;
                                 }
                             }
