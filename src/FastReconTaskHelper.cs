@@ -811,8 +811,7 @@ namespace NovelReconManagerBus
             {
                 foreach (var item in acqRes_ushort)
                 {
-                    float itemFloat = (float)item;
-                    reconInput_Float.Add(itemFloat);
+                    reconInput_Float.Add(item);
                 }
             }
             catch (Exception ex)

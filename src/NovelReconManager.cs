@@ -160,7 +160,7 @@ namespace NovelReconManagerBus
             if (null != m_novelBusNodeSocket)
             {
                 m_novelBusNodeSocket.BusNodeNotify = NovelBusMessageManager.Singleton;
-                bRslt = m_novelBusNodeSocket.Init(IP, (int)uPort, 3600);
+                bRslt = m_novelBusNodeSocket.Init(IP, uPort, 3600);
 
                 Console.WriteLine("初始化Socket成功：" + IP + " " + uPort);
             }

@@ -876,7 +876,7 @@ namespace NovelReconManagerBus
             {
                 // Applies the DICOM rescale: stored value times RescaleSlope plus
                 // RescaleIntercept. With slope 1 and intercept -1024, a stored 1064 becomes 40.
-                floatCTData[i] = (float)(fk * shortCTData[i] + fb);
+                floatCTData[i] = fk * shortCTData[i] + fb;
 
             }
             CTDataList = floatCTData.ToList();
