@@ -136,7 +136,7 @@ namespace NovelReconManagerBus
             // initialization already reach OnReconStateChangeEvent.
             m_ReconDelegate = OnReconStateChangeEvent;
             ReconProcessCallback(m_ReconDelegate);
-            bool isOK = InitReconInterface();
+            InitReconInterface();
             GC.KeepAlive(m_FastReconTaskManager);
         }
 
@@ -145,7 +145,7 @@ namespace NovelReconManagerBus
         /// </summary>
         public void UnInitializeReconCalculate()
         {
-            bool isSucceeded = UnInitializeReconInterface();
+            UnInitializeReconInterface();
         }
 
         /// <summary>
@@ -155,9 +155,9 @@ namespace NovelReconManagerBus
         {
             // ReconCalculate blocks until the engine finishes, so it runs on the task manager's
             // thread; as an async void method, callers cannot await it or catch its exceptions.
-            var result = await m_FastReconTaskManager.Run(() =>
+            await m_FastReconTaskManager.Run(() =>
             {
-                bool isSucceeded = ReconCalculate();
+                ReconCalculate();
                 GC.KeepAlive(m_FastReconTaskManager);
                 return 0;
             });
@@ -170,7 +170,7 @@ namespace NovelReconManagerBus
         {
             // Stop, pause and continue call the engine directly on the caller's thread, so they
             // can reach it while ReconCalculate is still running on the task thread.
-            bool isSucceeded = ReconStop();
+            ReconStop();
             GC.KeepAlive(m_FastReconTaskManager);
         }
 
@@ -179,7 +179,7 @@ namespace NovelReconManagerBus
         /// </summary>
         public void PauseReconCalculate()
         {
-            bool isSucceeded = ReconPause();
+            ReconPause();
             GC.KeepAlive(m_FastReconTaskManager);
         }
 
@@ -188,7 +188,7 @@ namespace NovelReconManagerBus
         /// </summary>
         public void ContinueReconCalculate()
         {
-            bool isSucceeded = ReconContinue();
+            ReconContinue();
             GC.KeepAlive(m_FastReconTaskManager);
         }
 
@@ -389,8 +389,7 @@ namespace NovelReconManagerBus
                         // 采集时间
                         else if (arrTxtLine[i].StartsWith("AcqTime_MS"))
                         {
-                            string strAcqTime = strAcqTime_MS;
-                            arrTxtLine[i] = "AcqTime_MS = " + strAcqTime;
+                            arrTxtLine[i] = "AcqTime_MS = " + strAcqTime_MS;
                         }
                         // 动态采集时间片段
                         else if (arrTxtLine[i].StartsWith("TimeSlices") || arrTxtLine[i].StartsWith(";TimeSlices"))
@@ -770,7 +769,6 @@ namespace NovelReconManagerBus
                 // Input with no value above zero gives zeros.
                 if (0.0f < fSum)
                 {
-                    float temp = fSum / 65535.0f;
                     foreach (var item in reconRes_Float)
                     {
                         // Negative inputs cast out of range, which wraps unless the context is

@@ -264,14 +264,14 @@ namespace NovelReconManagerBus
                     }
                     // Queued through the task manager, which limits how many run at once. The lock
                     // inside still means only one doRecon from this class executes at any moment.
-                    int result = await m_MPHReconTaskManager.Run(() =>
+                    await m_MPHReconTaskManager.Run(() =>
                     {
                         lock (lockObj)
                         {
                             ReconResult_Proto _reconResult_Proto = new ReconResult_Proto();
-                            int result1 = _reconCore.doRecon(_mPHReconParam_Proto_Ex, ref _reconResult_Proto);
-                            // The result is broadcast whatever doRecon returns, and result1 is
-                            // ignored. The task itself always yields 0.
+                            _reconCore.doRecon(_mPHReconParam_Proto_Ex, ref _reconResult_Proto);
+                            // The result is broadcast whatever doRecon returns. The task itself
+                            // always yields 0.
                             NovelReconManager.Singleton.m_novelBusNodeSocket.BroadcastMessage("ReconServer_MPH_ReconResult_Event", "ReconServer",
                                 _reconResult_Proto.ToByteArray());
                         }

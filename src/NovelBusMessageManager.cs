@@ -698,7 +698,7 @@ namespace NovelReconManagerBus
                 // Snapshot of the keys at registration time, including keys whose handler is still
                 // null.
                 listMessageIDs = messageAction.Select(item => item.Key).ToList();
-                int ret = busNode.SubscribeMessage(listMessageIDs);//APP 订阅消息
+                busNode.SubscribeMessage(listMessageIDs);//APP 订阅消息
             }
         }
 

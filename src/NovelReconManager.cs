@@ -204,7 +204,7 @@ namespace NovelReconManagerBus
             {
                 // Activator picks the constructor that matches the argument types (string,
                 // string). If none exists, it throws, and the method returns false.
-                var a = Activator.CreateInstance(typeof(T), sqlType, connetionString);
+                Activator.CreateInstance(typeof(T), sqlType, connetionString);
                 return true;
             }
             catch (Exception ex)
@@ -218,7 +218,7 @@ namespace NovelReconManagerBus
         {
             try
             {
-                var a = Activator.CreateInstance(typeof(T));
+                Activator.CreateInstance(typeof(T));
                 return true;
             }
             catch (Exception ex)
@@ -260,9 +260,7 @@ namespace NovelReconManagerBus
 
         public override bool DestroyView(string workflowUID)
         {
-            bool result = true;
-
-            return result;
+            return true;
         }
 
 
@@ -271,7 +269,6 @@ namespace NovelReconManagerBus
         {
             bool bRslt = false;
 
-            string appPath = System.AppDomain.CurrentDomain.BaseDirectory;
             string cfgPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\Config\Algorithm\Templates\Recon\ReconServer\ReconServerConfig.xml");
             XmlDocument doc = new XmlDocument();
 

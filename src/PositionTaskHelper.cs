@@ -195,7 +195,7 @@ namespace NovelReconManagerBus
         {
             // The manager runs one task at a time on one thread and never cancels the previous
             // one, so a second start waits behind the running calculation instead of replacing it.
-            int _res = await m_PositionTaskManager.Run<int>
+            await m_PositionTaskManager.Run<int>
                                                   (() =>
                                                   {
 
@@ -280,7 +280,7 @@ namespace NovelReconManagerBus
         /// </summary>
         public async void StartPositionByParam(object inputParam)
         {
-            int _res = await m_PositionTaskManager.Run<int>
+            await m_PositionTaskManager.Run<int>
                                                  (() =>
                                                  {
 

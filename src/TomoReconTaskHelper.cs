@@ -216,12 +216,12 @@ namespace NovelReconManagerBus
                     {
                         // FBP and OSEM queue separately but share lockObj, so only one doRecon
                         // runs at a time across both types.
-                        int result = await m_TomoReconTaskManager_FBP.Run(() =>
+                        await m_TomoReconTaskManager_FBP.Run(() =>
                         {
                             lock (lockObj)
                             {
                                 ReconResult_Proto _reconResult_Proto = new ReconResult_Proto();
-                                int result1 = _reconCore.doRecon(_tomoReconParam_Proto_Ex, ref _reconResult_Proto);
+                                _reconCore.doRecon(_tomoReconParam_Proto_Ex, ref _reconResult_Proto);
                                 // Both types broadcast on the same result event, whatever doRecon
                                 // returns.
                                 NovelReconManager.Singleton.m_novelBusNodeSocket.BroadcastMessage("ReconServer_PH_ReconResult_Event", "ReconServer",
@@ -233,12 +233,12 @@ namespace NovelReconManagerBus
                     }
                     else if (TOMO_TYPE_OSEM == _tomoReconParam_Proto_Ex.ReconType)
                     {
-                        int result = await m_TomoReconTaskManager_OSEM.Run(() =>
+                        await m_TomoReconTaskManager_OSEM.Run(() =>
                         {
                             lock (lockObj)
                             {
                                 ReconResult_Proto _reconResult_Proto = new ReconResult_Proto();
-                                int result1 = _reconCore.doRecon(_tomoReconParam_Proto_Ex, ref _reconResult_Proto);
+                                _reconCore.doRecon(_tomoReconParam_Proto_Ex, ref _reconResult_Proto);
                                 NovelReconManager.Singleton.m_novelBusNodeSocket.BroadcastMessage("ReconServer_PH_ReconResult_Event", "ReconServer",
                                     _reconResult_Proto.ToByteArray());
                             }
