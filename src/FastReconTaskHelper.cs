@@ -226,11 +226,11 @@ namespace NovelReconManagerBus
                     }
 
                     // 保留区域
-                    int uintArrayIndex = ((int)framePostInfo.dY0 - y) * imageWidth + ((int)framePostInfo.dX0 + x);
+                    int pixelIndex = yValue * imageWidth + xValue;
                     // Indexes outside the image are not copied.
-                    if (0 <= uintArrayIndex && uintArrayIndex < imagePixelData.Length)
+                    if (0 <= pixelIndex && pixelIndex < imagePixelData.Length)
                     {
-                        aftConvertData.Add(imagePixelData[uintArrayIndex]);
+                        aftConvertData.Add(imagePixelData[pixelIndex]);
                     }
                 }
             }
