@@ -45,7 +45,7 @@ namespace NovelReconManagerBus
         /// <summary>
         /// 采集参考MPH重建收到了重新Init的命令
         /// </summary>
-        private bool m_IsMPHReconResiveReInitCommand = false;
+        private bool m_IsMPHReconReceiveReInitCommand = false;
 
         private string m_errorMsgDef = "Recon_Server_Error";
 
@@ -198,7 +198,7 @@ namespace NovelReconManagerBus
         /// </summary>
         public void ReInitMPHRecon()
         {
-            m_IsMPHReconResiveReInitCommand = true;
+            m_IsMPHReconReceiveReInitCommand = true;
         }
 
         public void UnInitializeMPHReconCalculate()
@@ -213,11 +213,11 @@ namespace NovelReconManagerBus
         {
             try
             {
-                if (m_IsMPHReconResiveReInitCommand && m_MPHReconTaskManager.CheckIsCanReInit())
+                if (m_IsMPHReconReceiveReInitCommand && m_MPHReconTaskManager.CheckIsCanReInit())
                 {
                     UnInitializeMPHReconCalculate();
                     InitMPHReconCalculate();
-                    m_IsMPHReconResiveReInitCommand = false;
+                    m_IsMPHReconReceiveReInitCommand = false;
                 }
             }
             catch (System.Exception ex)
@@ -314,7 +314,7 @@ namespace NovelReconManagerBus
         /// Returns null and logs an error when the ID has never been started. Callers then skip the
         /// command silently.
         /// </summary>
-        private MPHRecon.IMPHRecon getReconEngineSomeHowByID(string ReconID)
+        private MPHRecon.IMPHRecon getReconEngineByID(string ReconID)
         {
             MPHRecon.IMPHRecon _reconCore = null;
             if (m_ReconCoreDictionary.ContainsKey(ReconID))
@@ -323,7 +323,7 @@ namespace NovelReconManagerBus
             }
             else
             {
-                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "getReconEngineSomeHowByID",
+                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "getReconEngineByID",
                     "m_ReconCoreDictionary is not contain ReconID");
             }
             return _reconCore;
@@ -337,7 +337,7 @@ namespace NovelReconManagerBus
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
-                    MPHRecon.IMPHRecon mphRecon = getReconEngineSomeHowByID(_reconCommand.ReconID);
+                    MPHRecon.IMPHRecon mphRecon = getReconEngineByID(_reconCommand.ReconID);
                     // The command is acted on only when the payload matches this handler's verb. A
                     // mismatched payload is ignored without any reply.
                     if (mphRecon != null && "Alg_Stop" == _reconCommand.CommandPayload)
@@ -362,7 +362,7 @@ namespace NovelReconManagerBus
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
-                    MPHRecon.IMPHRecon mphRecon = getReconEngineSomeHowByID(_reconCommand.ReconID);
+                    MPHRecon.IMPHRecon mphRecon = getReconEngineByID(_reconCommand.ReconID);
                     if (mphRecon != null && "Alg_Pause" == _reconCommand.CommandPayload)
                     {
                         mphRecon.Pause();
@@ -385,7 +385,7 @@ namespace NovelReconManagerBus
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
-                    MPHRecon.IMPHRecon mphRecon = getReconEngineSomeHowByID(_reconCommand.ReconID);
+                    MPHRecon.IMPHRecon mphRecon = getReconEngineByID(_reconCommand.ReconID);
                     if (mphRecon != null && "Alg_Continue" == _reconCommand.CommandPayload)
                     {
                         mphRecon.Continue();

@@ -69,16 +69,16 @@ namespace NovelReconManagerBus
             }
             // Only types marked with MessageTypeAttribute are scanned, and only their public
             // methods, because GetMethods() with no flags returns public members only.
-            var Types = assembly.GetTypes().Where(type => type.GetCustomAttributes<MessageTypeAttribute>().Count() > 0);
+            var types = assembly.GetTypes().Where(type => type.GetCustomAttributes<MessageTypeAttribute>().Count() > 0);
             // If the assembly has no marked types, this returns before the dispatch timers are
             // created, so queued start requests would never be dispatched.
-            if (Types == null || Types.Count() == 0) return;
-            foreach (var type in Types)
+            if (types == null || types.Count() == 0) return;
+            foreach (var type in types)
             {
-                var mehtodinfo = type.GetMethods().Where(mehtord => mehtord.GetCustomAttributes<MessageKeyAttribute>() != null && mehtord.GetCustomAttributes<MessageKeyAttribute>().Count() > 0);
-                foreach (var mehtorattr in mehtodinfo)
+                var methods = type.GetMethods().Where(method => method.GetCustomAttributes<MessageKeyAttribute>() != null && method.GetCustomAttributes<MessageKeyAttribute>().Count() > 0);
+                foreach (var method in methods)
                 {
-                    var attrs = mehtorattr.GetCustomAttributes<MessageKeyAttribute>();
+                    var attrs = method.GetCustomAttributes<MessageKeyAttribute>();
                     foreach (var attr in attrs)
                     {
                         if (attr.Enabled)
@@ -94,9 +94,9 @@ namespace NovelReconManagerBus
             }
 
             // 初始化MPH重建队列
-            AutoRunTheWaiteTaskInMPHReconList();
+            AutoRunTheWaitingTaskInMPHReconList();
             // 初始化Tomo重建队列
-            AutoRunTheWaiteTaskInTomoReconList();
+            AutoRunTheWaitingTaskInTomoReconList();
         }
 
         private void ReInitMPHReconAlg()
@@ -115,7 +115,7 @@ namespace NovelReconManagerBus
         /// <summary>
         /// MPH 自动启动后续言和重建循环队列
         /// </summary>
-        private void AutoRunTheWaiteTaskInMPHReconList()
+        private void AutoRunTheWaitingTaskInMPHReconList()
         {
             m_MPHReconTaskMaxTimer = new System.Timers.Timer();
             // Enabled is set before Elapsed is attached. A tick that fires before the handler is
@@ -167,12 +167,12 @@ namespace NovelReconManagerBus
         /// <summary>
         /// Tomo 自动启动后续言和重建循环队列
         /// </summary>
-        private void AutoRunTheWaiteTaskInTomoReconList()
+        private void AutoRunTheWaitingTaskInTomoReconList()
         {
             m_TomoReconTaskMaxTimer = new System.Timers.Timer();
             m_TomoReconTaskMaxTimer.Enabled = true;
             m_TomoReconTaskMaxTimer.Interval = 5000;
-            m_TomoReconTaskMaxTimer.Elapsed += new System.Timers.ElapsedEventHandler(CheckIsTomoTeconCanStartTask);
+            m_TomoReconTaskMaxTimer.Elapsed += new System.Timers.ElapsedEventHandler(CheckIsTomoReconCanStartTask);
         }
 
 
@@ -180,7 +180,7 @@ namespace NovelReconManagerBus
         /// FBP and OSEM keep separate queues and separate capacity checks, so a full FBP engine
         /// never holds back a waiting OSEM request, and the reverse is also true.
         /// </summary>
-        private void CheckIsTomoTeconCanStartTask(object source, System.Timers.ElapsedEventArgs e)
+        private void CheckIsTomoReconCanStartTask(object source, System.Timers.ElapsedEventArgs e)
         {
             // Each queue gets at most one dispatch per tick, in arrival order.
             lock (_TomoReconMessageList_FBP)
@@ -220,7 +220,7 @@ namespace NovelReconManagerBus
             m_TomoReconIsReInitTimer = new System.Timers.Timer();
             m_TomoReconIsReInitTimer.Enabled = true;
             m_TomoReconIsReInitTimer.Interval = 30000;
-            m_TomoReconIsReInitTimer.Elapsed += new System.Timers.ElapsedEventHandler(TomoReconTaskHelper.Instance.CheckIsTomoTeconCanReInit);
+            m_TomoReconIsReInitTimer.Elapsed += new System.Timers.ElapsedEventHandler(TomoReconTaskHelper.Instance.CheckIsTomoReconCanReInit);
         }
         //主消息处理
         public void OnReceiveMessage(INovelBusNode busNode, BusMessage busMessage)
@@ -652,11 +652,11 @@ namespace NovelReconManagerBus
         public void UpdateInvoke(object obj)
         {
             var type = obj.GetType();
-            var mehtodinfo = type.GetMethods().Where(mehtord => mehtord.GetCustomAttributes<MessageKeyAttribute>() != null && mehtord.GetCustomAttributes<MessageKeyAttribute>().Count() > 0);
-            if (mehtodinfo == null || mehtodinfo.Count() == 0) return;
-            foreach (var mehtord in mehtodinfo)
+            var methods = type.GetMethods().Where(method => method.GetCustomAttributes<MessageKeyAttribute>() != null && method.GetCustomAttributes<MessageKeyAttribute>().Count() > 0);
+            if (methods == null || methods.Count() == 0) return;
+            foreach (var method in methods)
             {
-                var attrs = mehtord.GetCustomAttributes<MessageKeyAttribute>();
+                var attrs = method.GetCustomAttributes<MessageKeyAttribute>();
                 foreach (var attr in attrs)
                 {
                     if (attr.Enabled)
@@ -666,7 +666,7 @@ namespace NovelReconManagerBus
                             // The method must match ReceiveMessageDelegate. A mismatch makes
                             // CreateDelegate throw, and that is rethrown with the original as the
                             // inner exception.
-                            ReceiveMessageDelegate d = (ReceiveMessageDelegate)Delegate.CreateDelegate(typeof(ReceiveMessageDelegate), obj, mehtord);
+                            ReceiveMessageDelegate d = (ReceiveMessageDelegate)Delegate.CreateDelegate(typeof(ReceiveMessageDelegate), obj, method);
                             // Keys added here after OnRegistResult has run are not subscribed on
                             // the bus, because the subscription list is taken only at
                             // registration.

@@ -198,13 +198,13 @@ namespace NovelReconManagerBus
             return true;
         }
 
-        private bool RegisterBusiness<T>(String sqlType, String connetionString) where T : BaseBusiness
+        private bool RegisterBusiness<T>(String sqlType, String connectionString) where T : BaseBusiness
         {
             try
             {
                 // Activator picks the constructor that matches the argument types (string,
                 // string). If none exists, it throws, and the method returns false.
-                Activator.CreateInstance(typeof(T), sqlType, connetionString);
+                Activator.CreateInstance(typeof(T), sqlType, connectionString);
                 return true;
             }
             catch (Exception ex)

@@ -42,7 +42,7 @@ namespace NovelReconManagerBus
         /// <summary>
         /// Tomo重建收到了重新Init的命令
         /// </summary>
-        private bool m_IsTomoReconResiveReInitCommand = false;
+        private bool m_IsTomoReconReceiveReInitCommand = false;
 
         private string m_errorMsgDef = "Recon_Server_Error";
 
@@ -90,23 +90,23 @@ namespace NovelReconManagerBus
         /// Re-init waits until both the FBP and the OSEM managers allow it. The flag stays set if
         /// init throws, so the next tick retries.
         /// </summary>
-        public void CheckIsTomoTeconCanReInit(object source, System.Timers.ElapsedEventArgs e)
+        public void CheckIsTomoReconCanReInit(object source, System.Timers.ElapsedEventArgs e)
         {
             try
             {
-                if (m_IsTomoReconResiveReInitCommand &&
+                if (m_IsTomoReconReceiveReInitCommand &&
                     m_TomoReconTaskManager_FBP.CheckIsCanReInit() &&
                     m_TomoReconTaskManager_OSEM.CheckIsCanReInit())
                 {
                     UnInitializeTomoReconCalculate();
                     InitTomoReconCalculate();
-                    m_IsTomoReconResiveReInitCommand = false;
+                    m_IsTomoReconReceiveReInitCommand = false;
                 }
             }
             catch (System.Exception ex)
             {
-                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "CheckIsTomoTeconCanReInit",
-                    "CheckIsTomoTeconCanReInit() catch ex: {0}", ex.ToString());
+                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "CheckIsTomoReconCanReInit",
+                    "CheckIsTomoReconCanReInit() catch ex: {0}", ex.ToString());
                 //error Back
                 SendTomoReconServerError(ex.ToString());
             }
@@ -183,7 +183,7 @@ namespace NovelReconManagerBus
 
         public void ReInitTomoRecon()
         {
-            m_IsTomoReconResiveReInitCommand = true;
+            m_IsTomoReconReceiveReInitCommand = true;
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace NovelReconManagerBus
             }
             catch (System.Exception ex)
             {
-                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "CheckIsTomoTeconCanReInit", "CheckIsTomoTeconCanReInit() catch ex: {0}", ex.ToString());
+                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "CheckIsTomoReconCanReInit", "CheckIsTomoReconCanReInit() catch ex: {0}", ex.ToString());
                 //error Back
                 SendTomoReconServerError(ex.ToString());
             }
@@ -280,7 +280,7 @@ namespace NovelReconManagerBus
         /// <summary>
         /// Null (with an error logged) for an unknown ID. Callers then ignore the command.
         /// </summary>
-        private TomoRecon.ITomoRecon getReconEngineSomeHowByID(string ReconID)
+        private TomoRecon.ITomoRecon getReconEngineByID(string ReconID)
         {
             TomoRecon.ITomoRecon _reconCore = null;
             if (m_ReconCoreDictionary.ContainsKey(ReconID))
@@ -289,7 +289,7 @@ namespace NovelReconManagerBus
             }
             else
             {
-                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "getReconEngineSomeHowByID",
+                NovelLog.WriteLog(Log4NetLevel.ERROR, "NovelReconServer", "getReconEngineByID",
                     "TomoRecon m_ReconCoreDictionary is not contain ReconID");
             }
             return _reconCore;
@@ -303,7 +303,7 @@ namespace NovelReconManagerBus
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
-                    TomoRecon.ITomoRecon tomoRecon = getReconEngineSomeHowByID(_reconCommand.ReconID);
+                    TomoRecon.ITomoRecon tomoRecon = getReconEngineByID(_reconCommand.ReconID);
                     // Acts only when the payload is "Alg_Stop". Otherwise the command is dropped
                     // silently.
                     if (tomoRecon != null && "Alg_Stop" == _reconCommand.CommandPayload)
@@ -327,7 +327,7 @@ namespace NovelReconManagerBus
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
-                    TomoRecon.ITomoRecon tomoRecon = getReconEngineSomeHowByID(_reconCommand.ReconID);
+                    TomoRecon.ITomoRecon tomoRecon = getReconEngineByID(_reconCommand.ReconID);
                     if (tomoRecon != null && "Alg_Pause" == _reconCommand.CommandPayload)
                     {
                         tomoRecon.Pause();
@@ -349,7 +349,7 @@ namespace NovelReconManagerBus
                 {
                     ReconCommand _reconCommand = ReconCommand.Parser.ParseFrom(busMessage.pData);
 
-                    TomoRecon.ITomoRecon tomoRecon = getReconEngineSomeHowByID(_reconCommand.ReconID);
+                    TomoRecon.ITomoRecon tomoRecon = getReconEngineByID(_reconCommand.ReconID);
                     if (tomoRecon != null && "Alg_Continue" == _reconCommand.CommandPayload)
                     {
                         tomoRecon.Continue();

@@ -138,8 +138,8 @@ namespace NovelReconManagerBus.Tests
 
         private static bool ReinitPending()
         {
-            return PrivateField<bool>(MPHReconTaskHelper.Instance, "m_IsMPHReconResiveReInitCommand")
-                || PrivateField<bool>(TomoReconTaskHelper.Instance, "m_IsTomoReconResiveReInitCommand");
+            return PrivateField<bool>(MPHReconTaskHelper.Instance, "m_IsMPHReconReceiveReInitCommand")
+                || PrivateField<bool>(TomoReconTaskHelper.Instance, "m_IsTomoReconReceiveReInitCommand");
         }
 
         private int MPHInitCount()
