@@ -281,7 +281,7 @@ namespace NovelReconManagerBus
         /// 计算各静态图像的帧位置信息
         /// </summary>
         /// <param name="staticImageList"></param>
-        public bool GetFramePost(List<StaticImage> staticImageList, ref Dictionary<string, FramePostInfo> framePostInfoList, double m_dXPiexMM, double m_dYPiexMM, int m_nImageXLen, int m_nImageYLen)
+        public bool GetFramePost(List<StaticImage> staticImageList, ref Dictionary<string, FramePostInfo> framePostInfoList, double dXPixelPerMM, double dYPixelPerMM, int nImageXLen, int nImageYLen)
         {
             // Converts millimetre positions to pixels with the image centre as origin. Example:
             // StartPointX 10 mm at 2 px/mm on a 256-wide image gives dX0 = 20 + 128 = 148.
@@ -291,21 +291,21 @@ namespace NovelReconManagerBus
                 postInfo.nDet = image.nDetector_Num;
 
                 // 图片中心为原点
-                postInfo.dX0 = image.nStartPointX_mm * m_dXPiexMM + m_nImageXLen / 2;
-                postInfo.dY0 = m_nImageYLen / 2 - image.nStartPointZ_mm * m_dYPiexMM;
-                postInfo.dDimX = image.nRectSide_mm * m_dXPiexMM;
-                postInfo.dDimY = image.nRectSide_mm * m_dYPiexMM;
+                postInfo.dX0 = image.nStartPointX_mm * dXPixelPerMM + nImageXLen / 2;
+                postInfo.dY0 = nImageYLen / 2 - image.nStartPointZ_mm * dYPixelPerMM;
+                postInfo.dDimX = image.nRectSide_mm * dXPixelPerMM;
+                postInfo.dDimY = image.nRectSide_mm * dYPixelPerMM;
 
                 // dSizeX and dSizeY are the pixel pitch in mm, the inverse of pixels per mm; with
                 // a zero scale they stay unset and the frame is still added.
-                if (0 < m_dXPiexMM && 0 < m_dYPiexMM)
+                if (0 < dXPixelPerMM && 0 < dYPixelPerMM)
                 {
-                    postInfo.dSizeX = 1.0 / m_dXPiexMM;
-                    postInfo.dSizeY = 1.0 / m_dYPiexMM;
+                    postInfo.dSizeX = 1.0 / dXPixelPerMM;
+                    postInfo.dSizeY = 1.0 / dYPixelPerMM;
                 }
                 else
                 {
-                    NovelLog.WriteLog(Log4NetLevel.Fatal, "NovelMedicalStation", "GetFramePost", "m_dXPiexMM or m_dYPiexMM is 0");
+                    NovelLog.WriteLog(Log4NetLevel.Fatal, "NovelMedicalStation", "GetFramePost", "dXPixelPerMM or dYPixelPerMM is 0");
                 }
 
                 // Dictionary.Add throws on a duplicate name, and the exception escapes because
@@ -328,10 +328,10 @@ namespace NovelReconManagerBus
             try
             {
                 // 获取重建配置文件
-                string strIP = System.AppDomain.CurrentDomain.BaseDirectory;
+                string strAppPath = System.AppDomain.CurrentDomain.BaseDirectory;
                 // The ini sits in the application base directory and is overwritten, so each run
                 // starts from the previous run's values.
-                string strReconFile = strIP + "\\MPHRecon.ini";
+                string strReconFile = strAppPath + "\\MPHRecon.ini";
 
                 if (File.Exists(strReconFile))
                 {
@@ -362,7 +362,7 @@ namespace NovelReconManagerBus
                         // ConfigFolder重建配置表
                         else if (arrTxtLine[i].StartsWith("ConfigFolder"))
                         {
-                            string strMPHConfigFile = Path.Combine(strIP, @"..\Config\Algorithm\Templates\Recon\MPHConfig");
+                            string strMPHConfigFile = Path.Combine(strAppPath, @"..\Config\Algorithm\Templates\Recon\MPHConfig");
                             arrTxtLine[i] = "ConfigFolder = " + strMPHConfigFile;
                         }
                         // 采集位置
@@ -710,24 +710,24 @@ namespace NovelReconManagerBus
                 sc = new Novel3DModel.Novel3DVolumeModel(width, height, FrameNum, UInt16SizeofBit, k3DBlockSize, false, true);
                 if (0 < FrameNum)
                 {
-                    int ii = 0;
-                    // If there are fewer values than frames, the length is 0; flag starts at 1, so
-                    // no frame is ever set.
+                    int frameIndex = 0;
+                    // If there are fewer values than frames, the length is 0; valuesInFrame starts
+                    // at 1, so no frame is ever set.
                     int imageDataLength = reconRes_short.Count / FrameNum;
-                    int flag = 1;
+                    int valuesInFrame = 1;
 
                     List<UInt16> imageData = new List<UInt16>();
                     foreach (UInt16 _frameData in reconRes_short)
                     {
                         imageData.Add(_frameData);
-                        if (imageDataLength == flag)
+                        if (imageDataLength == valuesInFrame)
                         {
-                            sc.SetImageData(imageData.ToArray(), ii, true);
-                            ii++;
+                            sc.SetImageData(imageData.ToArray(), frameIndex, true);
+                            frameIndex++;
                             imageData.Clear();
-                            flag = 0;
+                            valuesInFrame = 0;
                         }
-                        flag++;
+                        valuesInFrame++;
                     }
                 }
             }
@@ -758,22 +758,22 @@ namespace NovelReconManagerBus
 
             try
             {
-                float fSum = 0.0f;
+                float fMax = 0.0f;
                 foreach (var temp in reconRes_Float)
                 {
-                    if (fSum < temp)
+                    if (fMax < temp)
                     {
-                        fSum = temp;
+                        fMax = temp;
                     }
                 }
                 // Input with no value above zero gives zeros.
-                if (0.0f < fSum)
+                if (0.0f < fMax)
                 {
                     foreach (var item in reconRes_Float)
                     {
                         // Negative inputs cast out of range, which wraps unless the context is
                         // checked.
-                        UInt16 itemValue = (UInt16)(Math.Ceiling(item * 65535.0f / fSum));
+                        UInt16 itemValue = (UInt16)(Math.Ceiling(item * 65535.0f / fMax));
                         UInt16 itemFlagValue = itemValue < PIX_MAX ? itemValue : PIX_MAX;
                         reconRes_ushort.Add(itemFlagValue);
                     }
@@ -876,13 +876,13 @@ namespace NovelReconManagerBus
                 return;
             }
 
-            using (BinaryReader getData_bw = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read)))
+            using (BinaryReader getData_br = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read)))
             {
                 try
                 {
                     while (true)
                     {
-                        readFile.Add(getData_bw.ReadSingle());
+                        readFile.Add(getData_br.ReadSingle());
                     }
                 }
                 catch (EndOfStreamException ex)

@@ -116,16 +116,16 @@ namespace NovelReconManagerBus
                 // separator and the second drops the last folder. For example, "C:\\A\\B\\bin\\"
                 // becomes "C:\\A\\B", giving
                 // "C:\\A\\B\\Config\\Algorithm\\Templates\\Recon\\MPHConfig_Template.ini".
-                string mphConfigFolder = AppDomain.CurrentDomain.BaseDirectory;
-                mphConfigFolder = mphConfigFolder.Substring(0, mphConfigFolder.LastIndexOf(Path.DirectorySeparatorChar));
-                mphConfigFolder = mphConfigFolder.Substring(0, mphConfigFolder.LastIndexOf(Path.DirectorySeparatorChar));
-                mphConfigFolder += "\\Config\\Algorithm\\Templates\\Recon\\MPHConfig_Template.ini";
+                string mphConfigTemplateFile = AppDomain.CurrentDomain.BaseDirectory;
+                mphConfigTemplateFile = mphConfigTemplateFile.Substring(0, mphConfigTemplateFile.LastIndexOf(Path.DirectorySeparatorChar));
+                mphConfigTemplateFile = mphConfigTemplateFile.Substring(0, mphConfigTemplateFile.LastIndexOf(Path.DirectorySeparatorChar));
+                mphConfigTemplateFile += "\\Config\\Algorithm\\Templates\\Recon\\MPHConfig_Template.ini";
 
                 // The template must point at the current config path before the factory reads it,
                 // so the rewrite has to come before init.
-                if (SetNewCaPathToIniFile(cfgfilePath, mphConfigFolder))
+                if (SetNewCaPathToIniFile(cfgfilePath, mphConfigTemplateFile))
                 {
-                    MPHRecon.MPHReconFactory.init(mphConfigFolder);
+                    MPHRecon.MPHReconFactory.init(mphConfigTemplateFile);
                     NovelLog.WriteLog(Log4NetLevel.DEBUG, "NovelReconServer", "InitMPHReconCalculate", "aft init()");
 
                     mphRecon = MPHRecon.MPHReconFactory.getMPHReconInstance();
@@ -155,7 +155,7 @@ namespace NovelReconManagerBus
         /// &lt;cfgfilePath&gt;" and keeps all other lines. It returns false if the path is empty or
         /// missing, or on any I/O exception, which is swallowed without logging.
         /// </summary>
-        private bool SetNewCaPathToIniFile(string cfgfilePath, string mphConfigFolder)
+        private bool SetNewCaPathToIniFile(string cfgfilePath, string mphConfigTemplateFile)
         {
             bool isSuccess = true;
             try
@@ -164,7 +164,7 @@ namespace NovelReconManagerBus
                 {
                     // Reads and writes with Encoding.Default, the system ANSI code page, so the
                     // file keeps the encoding it is read in.
-                    string[] tContents = File.ReadAllLines(mphConfigFolder, Encoding.Default);
+                    string[] tContents = File.ReadAllLines(mphConfigTemplateFile, Encoding.Default);
 
                     for (int i = 0; i < tContents.Length; i++)
                     {
@@ -177,7 +177,7 @@ namespace NovelReconManagerBus
                         }
                     }
 
-                    File.WriteAllLines(mphConfigFolder, tContents, Encoding.Default);
+                    File.WriteAllLines(mphConfigTemplateFile, tContents, Encoding.Default);
                 }
                 else
                 {
@@ -297,9 +297,9 @@ namespace NovelReconManagerBus
                     // The payload is decoded as ASCII, so any byte above 127 becomes '?'.
                     string contentInfo = System.Text.Encoding.ASCII.GetString(busMessage.pData);
                     MPHRecon.IMPHRecon mphRecon = MPHRecon.MPHReconFactory.getMPHReconInstance();
-                    ReconEngineInfo _reconResult_Proto = mphRecon.GetReconEngineInfo(contentInfo);
+                    ReconEngineInfo _reconEngineInfo = mphRecon.GetReconEngineInfo(contentInfo);
                     NovelReconManager.Singleton.m_novelBusNodeSocket.BroadcastMessage("ReconServer_MPH_Query_ReconEngineInfo_Event", "ReconServer",
-                        _reconResult_Proto.ToByteArray());
+                        _reconEngineInfo.ToByteArray());
                 }
             }
             catch (System.Exception ex)

@@ -733,16 +733,16 @@ namespace NovelReconManagerBus
         {
             CTDataList = null;
             string convertResFilePath = null;
-            string ReconImagInFilePath = NovelMedicalPlatformConfig.Instance().GetConfigValue("SystemConfig\\CTSystemConfig\\CTDICOMFilePath");
+            string CTDicomFolderPath = NovelMedicalPlatformConfig.Instance().GetConfigValue("SystemConfig\\CTSystemConfig\\CTDICOMFilePath");
             string ApplicationPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
             // Drops the trailing separator of the application base so the configured relative
             // path, which is appended directly, supplies its own.
             ApplicationPath = ApplicationPath.Substring(0, ApplicationPath.Length - 1);
-            ReconImagInFilePath = ApplicationPath + ReconImagInFilePath;
+            CTDicomFolderPath = ApplicationPath + CTDicomFolderPath;
 
-            if (Directory.Exists(ReconImagInFilePath))
+            if (Directory.Exists(CTDicomFolderPath))
             {
-                string[] dcmPaths = Directory.GetFiles(ReconImagInFilePath);
+                string[] dcmPaths = Directory.GetFiles(CTDicomFolderPath);
                 if (dcmPaths.Length > 0)
                 {
                     List<NovelInstance> instances_tmp = new List<NovelInstance>();
@@ -759,7 +759,7 @@ namespace NovelReconManagerBus
                     {
                         // The output path is built by appending a file name straight onto the
                         // folder path, so the configured folder must end with a separator.
-                        convertResFilePath = ReconImagInFilePath + @"MPH-CTrecon.raw";
+                        convertResFilePath = CTDicomFolderPath + @"MPH-CTrecon.raw";
                         if (!SaveInputCTFile(convertResFilePath, ctInsList[0], out CTDataList, ref CTAcqInfoDictionary))
                         {
                             convertResFilePath = null;

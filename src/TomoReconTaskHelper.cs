@@ -265,9 +265,9 @@ namespace NovelReconManagerBus
                     // Payload decoded as ASCII; non-ASCII bytes become '?'.
                     string contentInfo = System.Text.Encoding.ASCII.GetString(busMessage.pData);
                     TomoRecon.ITomoRecon tomoRecon = TomoRecon.TomoReconFactory.getTomoReconInstance();
-                    ReconEngineInfo _reconResult_Proto = tomoRecon.GetReconEngineInfo(contentInfo);
+                    ReconEngineInfo _reconEngineInfo = tomoRecon.GetReconEngineInfo(contentInfo);
                     NovelReconManager.Singleton.m_novelBusNodeSocket.BroadcastMessage("ReconServer_PH_Query_ReconEngineInfo_Event", "ReconServer",
-                        _reconResult_Proto.ToByteArray());
+                        _reconEngineInfo.ToByteArray());
                 }
             }
             catch (System.Exception ex)
