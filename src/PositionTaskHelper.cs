@@ -781,15 +781,14 @@ namespace NovelReconManagerBus
         public bool SaveInputCTFile(string strFilePath, NovelInstance inst, out List<float> CTDataList, ref Dictionary<string, string> CTAcqInfoDictionary)
         {
             CTDataList = null;
-            var instancesForCTReadPatient = inst;
             if (strFilePath.Length == 0)
             {
                 return false;
             }
 
-            ushort width = instancesForCTReadPatient.Width;
-            ushort height = instancesForCTReadPatient.Height;
-            var frameCount = Convert.ToInt32(instancesForCTReadPatient.ParentImageContainer.GetImageCount());
+            ushort width = inst.Width;
+            ushort height = inst.Height;
+            var frameCount = Convert.ToInt32(inst.ParentImageContainer.GetImageCount());
             // Total voxel count across all frames; the float volume below is laid out frame after
             // frame, each width*height long.
             int nTotalCount = Convert.ToInt32(width * height * frameCount);
@@ -802,32 +801,32 @@ namespace NovelReconManagerBus
             CTAcqInfoDictionary.Add("FrameCount", frameCount.ToString());
             // Patient position entries are written only when detector info exists; consumers must
             // tolerate their absence.
-            if (0 < instancesForCTReadPatient.nMDetectorModule.listDetectorInfoSQ.Count)
+            if (0 < inst.nMDetectorModule.listDetectorInfoSQ.Count)
             {
-                CTAcqInfoDictionary.Add("ImagePositionPatientX", instancesForCTReadPatient.nMDetectorModule.listDetectorInfoSQ[0].ImagePositionPatient[0]);
-                CTAcqInfoDictionary.Add("ImagePositionPatientY", instancesForCTReadPatient.nMDetectorModule.listDetectorInfoSQ[0].ImagePositionPatient[1]);
-                CTAcqInfoDictionary.Add("ImagePositionPatientZ", instancesForCTReadPatient.nMDetectorModule.listDetectorInfoSQ[0].ImagePositionPatient[2]);
+                CTAcqInfoDictionary.Add("ImagePositionPatientX", inst.nMDetectorModule.listDetectorInfoSQ[0].ImagePositionPatient[0]);
+                CTAcqInfoDictionary.Add("ImagePositionPatientY", inst.nMDetectorModule.listDetectorInfoSQ[0].ImagePositionPatient[1]);
+                CTAcqInfoDictionary.Add("ImagePositionPatientZ", inst.nMDetectorModule.listDetectorInfoSQ[0].ImagePositionPatient[2]);
             }
             // Only the first three spacing values are recorded; a two-element PixelSpacing yields
             // no PixelSpacingZ key.
-            for (int i = 0; i < instancesForCTReadPatient.PixelSpacing.Length; i++)
+            for (int i = 0; i < inst.PixelSpacing.Length; i++)
             {
                 if (i == 0)
                 {
-                    CTAcqInfoDictionary.Add("PixelSpacingX", instancesForCTReadPatient.PixelSpacing[0].ToString("r"));
+                    CTAcqInfoDictionary.Add("PixelSpacingX", inst.PixelSpacing[0].ToString("r"));
                 }
                 else if (1 == i)
                 {
-                    CTAcqInfoDictionary.Add("PixelSpacingY", instancesForCTReadPatient.PixelSpacing[1].ToString("r"));
+                    CTAcqInfoDictionary.Add("PixelSpacingY", inst.PixelSpacing[1].ToString("r"));
                 }
                 else if (2 == i)
                 {
-                    CTAcqInfoDictionary.Add("PixelSpacingZ", instancesForCTReadPatient.PixelSpacing[2].ToString("r"));
+                    CTAcqInfoDictionary.Add("PixelSpacingZ", inst.PixelSpacing[2].ToString("r"));
                 }
             }
 
             // load CT data
-            List<NovelInstance> listData = instancesForCTReadPatient.GetFrame_CT(-1);
+            List<NovelInstance> listData = inst.GetFrame_CT(-1);
             // GetFrame_CT(-1) must return frames; an empty or null result aborts before any volume
             // is built.
             if (listData == null || listData.Count <= 0)
@@ -839,14 +838,14 @@ namespace NovelReconManagerBus
             List<NovelInstance> listLPHData = new List<NovelInstance>();
             // The return value is ignored; success is judged by whether the reordered list has as
             // many frames as the original.
-            InvertGetCTDataLPH(listData, ref listLPHData, instancesForCTReadPatient);
+            InvertGetCTDataLPH(listData, ref listLPHData, inst);
             if (listLPHData.Count != listData.Count)
                 return false;
 
 
             short[] shortCTData = new short[nTotalCount];
             float fk = 1, fb = 0;
-            GetCTDataRate(ref fk, ref fb, instancesForCTReadPatient);
+            GetCTDataRate(ref fk, ref fb, inst);
             // Loops over frameCount from the image container, so listLPHData must contain at least
             // that many frames.
             for (int i = 0; i < frameCount; ++i)
